@@ -1,0 +1,18 @@
+namespace Arc.Communication.Common.Enums
+{
+    public static class CommunicationTypeHelper
+    {
+        /// <summary>
+        /// Every type other than Bluetooth and Zigbee counts as wired, including values added
+        /// later.
+        /// </summary>
+        public static bool IsWiredCommunicationType(CommunicationType type)
+        {
+            return type switch
+            {
+                CommunicationType.Bluetooth or CommunicationType.Zigbee => false,
+                _ => true,
+            };
+        }
+    }
+}
