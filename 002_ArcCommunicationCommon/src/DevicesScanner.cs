@@ -427,7 +427,7 @@ namespace Arc.Communication.Common
         private void NativeDeviceScanner_Notify(object sender, NotificationEventArgs e)
         {
             if (e != null
-                && e.NotificationType == NotificationType.AdvancedErrorCodeReceived)
+                && e.NotificationType == NotificationType.AdvancedDongleAvailable)
             {
                 // An advanced error code from any channel is forwarded to the delegate.
                 lock (ExternalsSyncObject)

@@ -313,5 +313,19 @@ namespace Arc.Communication.Common
         /// Sensor Bluetooth connection failed with low signal. Date baseline with low signal when scan.
         /// </summary>
         public const int SensorConnectFailedLowBleSignal = 2031;
+
+        /// <summary>
+        /// Names of the communication layer's callers; each takes the value of the code above
+        /// that means the same, or a code of its own.
+        /// </summary>
+        public const int C_OK = Ok;
+        public const int C_ERRC_OK = Ok;
+        public const int C_ERRC_SENSORSCANNING = AlreadyScanning;
+        public const int C_ERRC_INVALIDPARA = IllegalArgument;
+        public const int C_ERRC_NOSENSORCHANNELAVAIL = NoCommunicationAvailable;
+        public const int C_ERRC_COMMANDNOTSUPPORTED = UpdateNotAvailableOnThisCommunicationChannel;
+        public const int C_ERRC_CANNOTSTART = StartAdvertiserScanFailed;
+        public const int C_ERRC_REQUESTTIMEOUT = ec_noResponseFromSensorReceived;
+        public const int C_ERRC_FWUPDATE_FAILED = 1161;
     }
 }

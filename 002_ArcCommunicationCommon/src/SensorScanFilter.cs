@@ -1,4 +1,3 @@
-using Arc.Common.Extensions;
 using Arc.Common.Interfaces;
 using Arc.Communication.Common.Data;
 using Arc.Communication.Common.Enums;

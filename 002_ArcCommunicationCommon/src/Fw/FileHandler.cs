@@ -1,4 +1,3 @@
-using Arc.Common.Extensions;
 using Arc.Common.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 /// Each call returns an int error code, and ReadFromMobileAsync pairs that code with the received
 /// bytes.
 /// </summary>
-public interface IBlePeripheralModeChannel
+public interface IBlePeripheralModeChannel : ICommunicationChannelNotifications
 {
   /// <summary>
   /// Preparations to start the mobile scaner.

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 /// <summary>
 /// Interface for accessing the communication channel.
 /// </summary>
-public interface ICommunicationChannel
+public interface ICommunicationChannel : ICommunicationChannelNotifications
 {
   /// <summary>
   /// Returns an error code.

@@ -1,0 +1,10 @@
+namespace Arc.Common
+{
+    public enum SchedulerType
+    {
+        ConnectSensor,
+        MobileConnectionScheduler,
+        BackupSchedulerType,
+        Periodic
+    }
+}
