@@ -52,7 +52,7 @@ namespace Arc.Communication.NativeWrapper
     /// change is announced.
     /// </summary>
     private readonly int MobileConnectedDelayInterval = 2000;
-    private ConnectionState _lastMobileConnectionState = ConnectionState.Disconnected;
+    private ConnectionState _lastMobileConnectionState = ConnectionState.DisconnectedSuccessfully;
     #endregion
 
     #region Construction and Destruction
@@ -301,9 +301,9 @@ namespace Arc.Communication.NativeWrapper
                                                  // Connected subscribers are told about the
                                                  // disconnect once. No event is raised if the link
                                                  // was already Disconnected.
-                                                 if (_lastMobileConnectionState == ConnectionState.Connected)
+                                                 if (_lastMobileConnectionState == ConnectionState.ConnectedSuccessfully)
                                                  {
-                                                   _lastMobileConnectionState = ConnectionState.Disconnected;
+                                                   _lastMobileConnectionState = ConnectionState.DisconnectedSuccessfully;
                                                    NotifyMobileConnectionStateChanged(_lastMobileConnectionState);
                                                  }
                                                }
@@ -546,8 +546,8 @@ namespace Arc.Communication.NativeWrapper
                                      // RfStatusSetOnSensorCommunication. Every other reported
                                      // value maps to Disconnected.
                                      currentConnectionState = (status == RfStatus.RfStatusSetOnSensorCommunication)
-                                                                ? ConnectionState.Connected
-                                                                : ConnectionState.Disconnected;
+                                                                ? ConnectionState.ConnectedSuccessfully
+                                                                : ConnectionState.DisconnectedSuccessfully;
                                    }
 
                                    return comResult;
@@ -558,7 +558,7 @@ namespace Arc.Communication.NativeWrapper
       if (result == ComLibWrapperErrorCode.mCOM_Success &&
           _lastMobileConnectionState != currentConnectionState)
       {
-        if (currentConnectionState == ConnectionState.Connected)
+        if (currentConnectionState == ConnectionState.ConnectedSuccessfully)
         {
           _schedulerManager.GetScheduler(SchedulerType.MobileConnectionScheduler)
             .Sleep(MobileConnectedDelayInterval);

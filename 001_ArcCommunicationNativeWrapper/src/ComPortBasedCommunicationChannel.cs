@@ -14,6 +14,7 @@ using Arc.Communication.Common;
 using Arc.Communication.Common.Data;
 using Arc.Communication.Common.Enums;
 using Arc.Communication.Common.Interfaces;
+using Measurement = Arc.Communication.Common.Data.Measurement;
 
 namespace Arc.Communication.NativeWrapper
 {
@@ -397,12 +398,12 @@ namespace Arc.Communication.NativeWrapper
                 // handlers can call back into the channel without deadlock.
                 if (ret == (int)ReturnValues.Ok)
                 {
-                    state = ConnectionState.Connected;
+                    state = ConnectionState.ConnectedSuccessfully;
                     SchedulerManager.Start(SchedulerType.ConnectSensor, ConnectTimerInterval);
                 }
                 else
                 {
-                    state = ConnectionState.NotConnected;
+                    state = ConnectionState.ConnectFailed;
                     Logger?.Warning($"Error {ret} while connecting to sensor", ret);
                 }
 
@@ -468,7 +469,7 @@ namespace Arc.Communication.NativeWrapper
         private void UpdateConnectionState(SensorScanData sensor)
         {
             SchedulerManager.Stop(SchedulerType.ConnectSensor);
-            NotifySensorConnectionStateChanged(sensor, ConnectionState.Disconnected);
+            NotifySensorConnectionStateChanged(sensor, ConnectionState.DisconnectedSuccessfully);
         }
 
         /// <summary>
@@ -773,7 +774,7 @@ namespace Arc.Communication.NativeWrapper
         #endregion ICommunicationChannel methods
 
         protected void NotifyNewAdvancedDongle()
-            => Notify?.Invoke(this, new NotificationEventArgs { NotificationType = NotificationType.LicenseChanged });
+            => Notify?.Invoke(this, new NotificationEventArgs { NotificationType = NotificationType.AdvancedDongleAvailable });
 
         protected void NotifySensorConnectionStateChanged(SensorScanData sensor, ConnectionState state)
         {

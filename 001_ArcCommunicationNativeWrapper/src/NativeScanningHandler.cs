@@ -4,6 +4,7 @@ using System.Diagnostics;
 using Arc.Common.Interfaces;
 using Arc.Communication.Common;
 using Arc.Communication.Common.Data;
+using Arc.Communication.Common.Enums;
 using Arc.Communication.Common.Interfaces;
 
 namespace Arc.Communication.NativeWrapper

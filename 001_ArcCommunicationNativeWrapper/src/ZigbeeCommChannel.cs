@@ -196,7 +196,7 @@ namespace Arc.Communication.NativeWrapper
                 }, out result);
             // The out parameter is assigned after the call because the lambda cannot write to an
             // out parameter of the enclosing method.
-            arcWiGeneration = localArcWiGeneration;
+            arcWiGeneration = (EArcWiType)localArcWiGeneration;
             return retVal;
         }
 

@@ -7,5 +7,6 @@ public enum BluetoothFeature
   /// </summary>
   EncryptionNone = 0x00,
   EncryptionBle40 = 40,
-  EncryptionBle50 = 50
+  EncryptionBle50 = 50,
+  BleCsd
 }

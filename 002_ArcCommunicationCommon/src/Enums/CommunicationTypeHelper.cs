@@ -6,7 +6,7 @@ namespace Arc.Communication.Common.Enums
         /// Every type other than Bluetooth and Zigbee counts as wired, including values added
         /// later.
         /// </summary>
-        public static bool IsWiredCommunicationType(CommunicationType type)
+        public static bool IsWiredCommunicationType(this CommunicationType type)
         {
             return type switch
             {

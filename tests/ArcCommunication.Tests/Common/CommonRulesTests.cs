@@ -1,3 +1,5 @@
+extern alias SettingsEnums;
+
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -5,7 +7,7 @@ using Arc.Common;
 using Arc.Communication.Common;
 using Arc.Communication.Common.Data;
 using Arc.Communication.Common.Enums;
-using ArcComLibDotNet.ComPortSettings;
+using SettingsEnums::ArcComLibDotNet.ComPortSettings;
 using Xunit;
 
 namespace ArcCommunication.Tests.Common
