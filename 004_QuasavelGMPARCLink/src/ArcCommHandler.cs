@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Quasavel.GMP.Comm;
 using Quasavel.GMP.ARCLink;
 using System.Windows.Forms;
 using System.Diagnostics;
