@@ -100,16 +100,17 @@ namespace ArcComLibDotNet
 
         public bool TryReadRegister(uint address, out byte[] content)
         {
-            var key = Registers.Keys.FirstOrDefault(k => Convert.ToUInt32(k, 16) == address);
+            var key = RegisterKey(address);
             content = key == null ? null : Hex.ToBytes(Registers[key]);
             return content != null;
         }
 
         public void WriteRegister(uint address, byte[] content)
         {
-            Registers.Remove(Registers.Keys.FirstOrDefault(k => Convert.ToUInt32(k, 16) == address) ?? string.Empty);
-            Registers[address.ToString("X4")] = Hex.FromBytes(content);
+            Registers[RegisterKey(address) ?? address.ToString("X4")] = Hex.FromBytes(content);
         }
+
+        private string RegisterKey(uint address) => Registers.Keys.FirstOrDefault(k => Convert.ToUInt32(k, 16) == address);
     }
 
     /// <summary>
