@@ -375,7 +375,7 @@ namespace Quasavel.GMP.ARCLink
             date_time[0x04] = (byte)(systemDateTime.Minute);
             date_time[0x05] = (byte)(systemDateTime.Second);
 
-            if (Set_Arc_View_Parameter(currentHandheld.link_id, Arc_View_Parameter.date_time, date_time)[0] == 0x06)
+            if (Set_Arc_View_Parameter(currentHandheld.link_id, Arc_View_Parameter.date_time, date_time)[1] == 0x06)
             {
                 return true;
             }
@@ -951,7 +951,7 @@ namespace Quasavel.GMP.ARCLink
                         MessageBox.Show("Upload Failed", "", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1);
                         return false;
                     }
-                } while (block <= (fileLength + 17) / 18);
+                } while (block < (fileLength + 17) / 18);
 
                 byte[] hash = System.Security.Cryptography.MD5.Create().ComputeHash(arcFile.Content);
                 if (Upload_Hash_BT(arcFile.Type, hash)[0x0A] == 0x00)
