@@ -8,5 +8,8 @@ public enum BluetoothFeature
   EncryptionNone = 0x00,
   EncryptionBle40 = 40,
   EncryptionBle50 = 50,
-  BleCsd
+  BleCsd,
+  Rx,
+  SensorRxEncryption,
+  RequestSensorAndDataRxEncryption
 }

@@ -12,7 +12,9 @@ public enum ConnectionState
   /// <summary>
   /// Jumps to 10 after 3; keep the explicit values because callers may compare codes.
   /// </summary>
-  ConnectFailedLowBleSignal = 10
+  ConnectFailedLowBleSignal = 10,
+  MobileScanStarted,
+  MobileScanStartedError
 }
 
 

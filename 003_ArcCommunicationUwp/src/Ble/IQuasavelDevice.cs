@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Arc.Communication.Common.Contracts;
 using Arc.Communication.Common.Enums;
 
 namespace Arc.Communication.Uwp.Ble

@@ -7,7 +7,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Arc.Communication.Common;
 using Arc.Communication.Common.Interfaces;
-using Arc.Communication.Common.Devices;
 using Arc.Common.Interfaces;
 
 #endregion

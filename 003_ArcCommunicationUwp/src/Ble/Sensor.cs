@@ -621,11 +621,11 @@ namespace Arc.Communication.Uwp.Ble
             switch (sender.ConnectionStatus)
             {
                 case BluetoothConnectionStatus.Disconnected:
-                    Notify?.Invoke(this, new ConnectionStateChangedEventArgs(ScanDataFacade.GetSensorScanData(), ConnectionState.Disconnected));
+                    Notify?.Invoke(this, new ConnectionStateChangedEventArgs(ScanDataFacade.GetSensorScanData(), ConnectionState.DisconnectedSuccessfully));
                     break;
 
                 case BluetoothConnectionStatus.Connected:
-                    Notify?.Invoke(this, new ConnectionStateChangedEventArgs(ScanDataFacade.GetSensorScanData(), ConnectionState.Connected));
+                    Notify?.Invoke(this, new ConnectionStateChangedEventArgs(ScanDataFacade.GetSensorScanData(), ConnectionState.ConnectedSuccessfully));
                     break;
 
                 default:

@@ -13,7 +13,6 @@ using Arc.Common.Interfaces;
 using Arc.Communication.Common.Enums;
 using Arc.Communication.Common.Interfaces;
 
-using Arc.Communication.Common.Helpers;
 using Arc.Communication.Uwp.PeripheralMode;
 using Arc.Communication.Uwp.Utils;
 
@@ -430,7 +429,7 @@ namespace Arc.Communication.Uwp.Ble
                         return;
                     }
 
-                    Notify?.Invoke(this, new MobileConnectionStateChangedEventArgs(ConnectionState.Connected));
+                    Notify?.Invoke(this, new MobileConnectionStateChangedEventArgs(ConnectionState.ConnectedSuccessfully));
                 }
                 else
                 {

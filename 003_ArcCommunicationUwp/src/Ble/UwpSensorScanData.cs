@@ -15,7 +15,7 @@ namespace Arc.Communication.Uwp.Ble
         {
             // init members
 
-            CommunicationType = CommunicationType.Ble;
+            CommunicationType = CommunicationType.Bluetooth;
             RfAddress = Helper.ULongToByteArray(rfAddress);
         }
 

@@ -16,7 +16,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public void ListsComPortsWithFriendlyNames()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.GetComPorts(out var all, false));
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.GetAvailComPorts(out var available));
@@ -30,7 +30,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public void AdvertiserScanReportsSensorsOfAllChannels()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.StartAdvertiserScan(SensorScanMode.GetDefaultManualScanMode(), native));
             Assert.Equal(ErrorCodes.C_ERRC_SENSORSCANNING, native.Facade.StartAdvertiserScan(SensorScanMode.GetDefaultManualScanMode(), native));
@@ -48,7 +48,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public void ScanWithoutDevicesReportsStopped()
         {
-            using var native = new NativeFacade(Path.Combine(Path.GetTempPath(), "no-devices.json"));
+            using var native = FacadeRecorder.Native(Path.Combine(Path.GetTempPath(), "no-devices.json"));
 
             native.Facade.StartAdvertiserScan(SensorScanMode.GetDefaultManualScanMode(), native);
             Assert.True(native.WaitFor(() => native.Events.Contains("stopped")));
@@ -60,7 +60,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public async Task ConnectReadWriteAndDisconnect()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
             var sensor = native.Sensor("TANK-1");
             Assert.True(native.Facade.RegisterForSensorConnectionEvents(native));
             Assert.False(native.Facade.RegisterForSensorConnectionEvents(native));
@@ -90,17 +90,17 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public void SensorFirmwareValidationAndUpdate()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
             var sensor = native.Sensor("TANK-1");
             var scanMode = SensorScanMode.GetDefaultManualScanMode();
             var progress = new List<float>();
 
-            Assert.Equal(ErrorCodes.UnknownOperatorLevel, native.Facade.ValidateSensorFwFile(scanMode, sensor, NativeFacade.FirmwareFile("S1.20"), 5, 0));
+            Assert.Equal(ErrorCodes.UnknownOperatorLevel, native.Facade.ValidateSensorFwFile(scanMode, sensor, FacadeRecorder.FirmwareFile("S1.20"), 5, 0));
             Assert.Equal(ErrorCodes.eError_fileOpenFailed, native.Facade.ValidateSensorFwFile(scanMode, sensor, "missing.hex", OperatorLevelS, 0));
-            Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateSensorFwFile(scanMode, sensor, NativeFacade.FirmwareFile("S1.10"), OperatorLevelS, 0));
-            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.ValidateSensorFwFile(scanMode, sensor, NativeFacade.FirmwareFile("S1.20"), OperatorLevelS, 0));
+            Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateSensorFwFile(scanMode, sensor, FacadeRecorder.FirmwareFile("S1.10"), OperatorLevelS, 0));
+            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.ValidateSensorFwFile(scanMode, sensor, FacadeRecorder.FirmwareFile("S1.20"), OperatorLevelS, 0));
 
-            var result = native.Facade.UpdateSensor(scanMode, sensor, NativeFacade.FirmwareFile("S1.20", 4), OperatorLevelS, 0, progress.Add);
+            var result = native.Facade.UpdateSensor(scanMode, sensor, FacadeRecorder.FirmwareFile("S1.20", 4), OperatorLevelS, 0, progress.Add);
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, result.Result);
             Assert.Equal("S1.10", result.PreviousFirmwareVersion);
@@ -111,7 +111,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public void WirelessAdaptersAndTheirFirmware()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
             var scanMode = SensorScanMode.GetDefaultManualScanMode();
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.GetWirelessAdapters(scanMode, out var adapters));
@@ -119,30 +119,30 @@ namespace ArcCommunication.Tests.Native
 
             foreach (var adapter in adapters)
             {
-                Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.ValidateWirelessAdapterFwFile(scanMode, adapter, NativeFacade.FirmwareFile("W2.00")));
-                Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.UpdateWirelessAdapter(scanMode, adapter, NativeFacade.FirmwareFile("W2.00"), null));
-                Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateWirelessAdapterFwFile(scanMode, adapter, NativeFacade.FirmwareFile("W2.00")));
+                Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.ValidateWirelessAdapterFwFile(scanMode, adapter, FacadeRecorder.FirmwareFile("W2.00")));
+                Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.UpdateWirelessAdapter(scanMode, adapter, FacadeRecorder.FirmwareFile("W2.00"), null));
+                Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateWirelessAdapterFwFile(scanMode, adapter, FacadeRecorder.FirmwareFile("W2.00")));
             }
         }
 
         [Fact]
         public void DongleFirmwareAvailabilityAndFeatures()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
             var progress = new List<float>();
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.IsBluetoothConnectionActive(out var bluetooth));
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.IsZigbeeCommunicationAvailable(out var zigbee));
             Assert.True(bluetooth && zigbee && native.Facade.IsWirelessConnectionActive());
 
-            Assert.Equal(ErrorCodes.eError_fileWrongFW, native.Facade.ValidateBluetoothDeviceFwFile(NativeFacade.FirmwareFile("")));
-            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.ValidateBluetoothDeviceFwFile(NativeFacade.FirmwareFile("B1.10")));
-            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.UpdateBluetoothDongle(NativeFacade.FirmwareFile("B1.10", 2), progress.Add));
-            Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateBluetoothDeviceFwFile(NativeFacade.FirmwareFile("B1.10")));
+            Assert.Equal(ErrorCodes.eError_fileWrongFW, native.Facade.ValidateBluetoothDeviceFwFile(FacadeRecorder.FirmwareFile("")));
+            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.ValidateBluetoothDeviceFwFile(FacadeRecorder.FirmwareFile("B1.10")));
+            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.UpdateBluetoothDongle(FacadeRecorder.FirmwareFile("B1.10", 2), progress.Add));
+            Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateBluetoothDeviceFwFile(FacadeRecorder.FirmwareFile("B1.10")));
             Assert.Equal(new[] { 50f, 100f }, progress);
 
-            Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateZigbeeDongleFwFile(NativeFacade.FirmwareFile("Z2.00")));
-            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.UpdateZigbeeDongle(NativeFacade.FirmwareFile("Z2.01"), null));
+            Assert.Equal(ErrorCodes.eError_updateFwNotIdentical, native.Facade.ValidateZigbeeDongleFwFile(FacadeRecorder.FirmwareFile("Z2.00")));
+            Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.UpdateZigbeeDongle(FacadeRecorder.FirmwareFile("Z2.01"), null));
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.GetSupportedBluetoothFeatures(out var features));
             Assert.Equal(BluetoothFeature.BleCsd, Assert.Single(features));
@@ -151,7 +151,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public void MobileScanExchangesDataWithThePhone()
         {
-            using var native = new NativeFacade();
+            using var native = FacadeRecorder.Native();
 
             Assert.Equal(ErrorCodes.C_ERRC_OK, native.Facade.StartMobileScan("ArcMobile", native));
             Assert.Equal(ErrorCodes.C_ERRC_SENSORSCANNING, native.Facade.StartMobileScan("ArcMobile", native));
@@ -171,7 +171,7 @@ namespace ArcCommunication.Tests.Native
         [Fact]
         public async Task ExitDisconnectsAndClosesChannels()
         {
-            var native = new NativeFacade();
+            var native = FacadeRecorder.Native();
             var sensor = native.Sensor("TANK-3");
             native.Facade.RegisterForSensorConnectionEvents(native);
             Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.ConnectToSensor(sensor));

@@ -11,13 +11,13 @@ using Arc.Communication.Common.Enums;
 using Arc.Communication.Common.Interfaces;
 using Arc.Communication.NativeWrapper;
 
-namespace ArcCommunication.Tests.Native
+namespace ArcCommunication.Tests
 {
     /// <summary>
-    /// The facade as a caller gets it: factory, native provider and channels over the
-    /// ArcComLibDotNet stand-in reading stubs/ArcComLibDotNet/devices.json.
+    /// The facade as a caller gets it from the factory with a part's provider, recording what it
+    /// reports to the caller's delegates.
     /// </summary>
-    internal sealed class NativeFacade : IDisposable, ISensorScanDelegate, ISensorConnectionDelegate, IMobileConnectionDelegate
+    internal sealed class FacadeRecorder : IDisposable, ISensorScanDelegate, ISensorConnectionDelegate, IMobileConnectionDelegate
     {
         public static readonly string DevicesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.json");
 
@@ -25,16 +25,24 @@ namespace ArcCommunication.Tests.Native
         public readonly List<string> Events = new List<string>();
         public readonly List<SensorScanData> Found = new List<SensorScanData>();
 
-        public NativeFacade(string devicesFile = null)
+        public FacadeRecorder(Func<LoggingFactory, ISupportedChannelsProvider> provider)
+        {
+            var loggingFactory = new LoggingFactory();
+            Facade = new CommunicationFactory(loggingFactory).GetCommunicationHandler(provider(loggingFactory));
+        }
+
+        /// <summary>
+        /// The native provider over the ArcComLibDotNet stand-in reading stubs/ArcComLibDotNet/devices.json.
+        /// </summary>
+        public static FacadeRecorder Native(string devicesFile = null)
         {
             Environment.SetEnvironmentVariable("ARCCOMLIB_DEVICES", devicesFile ?? DevicesFile);
-            var loggingFactory = new LoggingFactory();
-            Facade = new CommunicationFactory(loggingFactory)
-                .GetCommunicationHandler(new NativeSupportedChannelsProvider(new SchedulerManager(), loggingFactory));
-            Facade.SetSupportedComPorts(new List<SupportedComPort>
+            var native = new FacadeRecorder(loggingFactory => new NativeSupportedChannelsProvider(new SchedulerManager(), loggingFactory));
+            native.Facade.SetSupportedComPorts(new List<SupportedComPort>
             {
                 new SupportedComPort { ManufacturerName = "FTDI", ProductName = "USB-RS485 Cable" }
             });
+            return native;
         }
 
         public SensorScanData Sensor(string measuringPoint)
