@@ -125,9 +125,9 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public class GattServiceProvider
     {
-        private GattServiceProvider(Guid serviceUuid)
+        private GattServiceProvider()
         {
-            Service = new GattLocalService(serviceUuid);
+            Service = new GattLocalService();
         }
 
         public GattLocalService Service { get; }
@@ -138,7 +138,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         {
             return Task.FromResult(SimulatedRadio.Current.Adapter == null
                 ? new GattServiceProviderResult(BluetoothError.RadioNotAvailable, null)
-                : new GattServiceProviderResult(BluetoothError.Success, new GattServiceProvider(serviceUuid)));
+                : new GattServiceProviderResult(BluetoothError.Success, new GattServiceProvider()));
         }
 
         /// <summary>
@@ -165,17 +165,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         private readonly List<GattLocalCharacteristic> _characteristics = new List<GattLocalCharacteristic>();
 
-        internal GattLocalService(Guid uuid)
-        {
-            Uuid = uuid;
-        }
-
-        public Guid Uuid { get; }
         public IReadOnlyList<GattLocalCharacteristic> Characteristics => _characteristics;
 
         public Task<GattLocalCharacteristicResult> CreateCharacteristicAsync(Guid characteristicUuid, GattLocalCharacteristicParameters parameters)
         {
-            var characteristic = new GattLocalCharacteristic(characteristicUuid, parameters.CharacteristicProperties);
+            var characteristic = new GattLocalCharacteristic(parameters.CharacteristicProperties);
             _characteristics.Add(characteristic);
             return Task.FromResult(new GattLocalCharacteristicResult(characteristic));
         }
@@ -185,13 +179,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     {
         private readonly List<GattSubscribedClient> _subscribedClients = new List<GattSubscribedClient>();
 
-        internal GattLocalCharacteristic(Guid uuid, GattCharacteristicProperties properties)
+        internal GattLocalCharacteristic(GattCharacteristicProperties properties)
         {
-            Uuid = uuid;
             CharacteristicProperties = properties;
         }
 
-        public Guid Uuid { get; }
         public GattCharacteristicProperties CharacteristicProperties { get; }
         public IReadOnlyList<GattSubscribedClient> SubscribedClients => _subscribedClients.ToList();
 
