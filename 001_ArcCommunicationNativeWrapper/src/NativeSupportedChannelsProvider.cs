@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Arc.Common;
 using Arc.Common.Interfaces;
 using Arc.Communication.Common;
 using Arc.Communication.Common.Enums;
@@ -10,17 +11,18 @@ namespace Arc.Communication.NativeWrapper
     /// <summary>
     /// Provides the COM-port channels of the native library: the BLE dongle (also the BLE
     /// peripheral-mode channel), the Zigbee dongle and one RS485 channel per wired type, with one
-    /// scanning handler that hands out the COM ports among them.
+    /// scanning handler that hands out the COM ports among them. Each channel gets its own
+    /// scheduler manager, so that one channel's connection watchdog leaves the others alone.
     /// </summary>
     public class NativeSupportedChannelsProvider : SupportedChannelsProviderBase
     {
-        public NativeSupportedChannelsProvider(ISchedulerManager schedulerManager, ILoggingFactory loggingFactory)
+        public NativeSupportedChannelsProvider(ILoggingFactory loggingFactory)
         {
-            var bleChannel = new BleCommChannel(schedulerManager, loggingFactory);
+            var bleChannel = new BleCommChannel(new SchedulerManager(), loggingFactory);
             var channels = new List<IComPortBasedCommunicationChannel>
             {
                 bleChannel,
-                new ZigbeeCommChannel(schedulerManager, loggingFactory)
+                new ZigbeeCommChannel(new SchedulerManager(), loggingFactory)
             };
 
             foreach (var wiredType in new[]
@@ -29,7 +31,7 @@ namespace Arc.Communication.NativeWrapper
                          CommunicationType.Wired4, CommunicationType.Wired5, CommunicationType.Wired6
                      })
             {
-                channels.Add(new Rs485CommChannel(wiredType, schedulerManager, loggingFactory, true));
+                channels.Add(new Rs485CommChannel(wiredType, new SchedulerManager(), loggingFactory, true));
             }
 
             CommunicationChannels = channels.ToDictionary(channel => channel.GetCommunicationType(), channel => (ICommunicationChannel)channel);

@@ -429,7 +429,7 @@ namespace Arc.Communication.Common
             if (e != null
                 && e.NotificationType == NotificationType.AdvancedDongleAvailable)
             {
-                // An advanced error code from any channel is forwarded to the delegate.
+                // An advanced dongle found by any channel is reported to the delegate.
                 lock (ExternalsSyncObject)
                     _scanDelegate?.AdvancedDongle();
             }

@@ -26,7 +26,7 @@ namespace NativeExample
             var program = new Program();
             var loggingFactory = new LoggingFactory();
             var facade = new CommunicationFactory(loggingFactory)
-                .GetCommunicationHandler(new NativeSupportedChannelsProvider(new SchedulerManager(), loggingFactory));
+                .GetCommunicationHandler(new NativeSupportedChannelsProvider(loggingFactory));
 
             facade.GetComPorts(out var ports, false);
             ports.ForEach(p => Console.WriteLine($"COM port {p.Port}: {p.FriendlyName} ({p.ManufacturerName})"));

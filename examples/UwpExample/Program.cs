@@ -50,11 +50,11 @@ namespace UwpExample
             {
                 Console.WriteLine($"connect {sensor.MeasuringPoint}: " + facade.ConnectToSensor(sensor).Result);
                 var name = facade.ReadRegister(sensor, 1600, 8).Result;
-                Console.WriteLine($"read 1600: {name.Item1}, {Helper.ByteArrayFromModbusRegisterToEncodedString(name.Item2, 0, 16)}");
+                Console.WriteLine("read 1600: " + NameText(name));
                 var newName = Helper.ExchangeByteArrayOneByOne(Encoding.ASCII.GetBytes((sensor.MeasuringPoint + "-LAB").PadRight(16)), 0, 16);
                 Console.WriteLine("write 1600: " + facade.WriteRegister(sensor, 1600, newName).Result);
                 name = facade.ReadRegister(sensor, 1600, 8).Result;
-                Console.WriteLine($"read 1600: {name.Item1}, {Helper.ByteArrayFromModbusRegisterToEncodedString(name.Item2, 0, 16)}");
+                Console.WriteLine("read 1600: " + NameText(name));
                 var production = facade.ReadRegister(sensor, 0x1000A, 4).Result;
                 Console.WriteLine($"read ArcWi production data field 5: {production.Item1}, {Encoding.ASCII.GetString(production.Item2 ?? new byte[0])}");
                 Console.WriteLine("disconnect: " + facade.DisconnectFromSensor(sensor).Result);
@@ -75,6 +75,12 @@ namespace UwpExample
             Thread.Sleep(500);
             Console.WriteLine("exit");
         }
+
+        /// <summary>
+        /// The read code and, when the read gave data, the name it holds.
+        /// </summary>
+        private static string NameText(Tuple<int, byte[]> read)
+            => read.Item2 == null ? read.Item1.ToString() : $"{read.Item1}, {Helper.ByteArrayFromModbusRegisterToEncodedString(read.Item2, 0, 16)}";
 
         public void AdvertiserScanStarted() => Console.WriteLine("scan started");
 

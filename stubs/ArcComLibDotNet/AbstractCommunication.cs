@@ -141,9 +141,13 @@ namespace ArcComLibDotNet
             return 0;
         }
 
+        /// <summary>
+        /// The sensors behind the open port that answer this communication: a dongle's sensors
+        /// only through that dongle's own kind, the converter's only through RS485.
+        /// </summary>
         internal IEnumerable<SimulatedSensor> AnsweringSensors()
         {
-            return Port == null
+            return Port == null || Port.Device != (DeviceKind ?? "rs485")
                 ? Enumerable.Empty<SimulatedSensor>()
                 : Port.Sensors.Where(s => s.Answers(_settings, Port.Device == "rs485"));
         }

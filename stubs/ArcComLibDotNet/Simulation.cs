@@ -50,6 +50,8 @@ namespace ArcComLibDotNet
 
     internal class SimulatedSensor
     {
+        private const uint MeasuringPointRegister = 0x640;
+
         public string MeasuringPoint { get; set; }
         public uint ModbusAddress { get; set; }
         public string SensorType { get; set; }
@@ -98,17 +100,29 @@ namespace ArcComLibDotNet
             };
         }
 
+        /// <summary>
+        /// The measuring-point register 0x640 holds the sensor's one name, in bytes swapped per word.
+        /// </summary>
         public bool TryReadRegister(uint address, out byte[] content)
         {
             var key = RegisterKey(address);
-            content = key == null ? null : Hex.ToBytes(Registers[key]);
+            content = address == MeasuringPointRegister ? SwapWordBytes(Encoding.ASCII.GetBytes(MeasuringPoint.PadRight(16)))
+                : key == null ? null : Hex.ToBytes(Registers[key]);
             return content != null;
         }
 
         public void WriteRegister(uint address, byte[] content)
         {
+            if (address == MeasuringPointRegister)
+            {
+                MeasuringPoint = Encoding.ASCII.GetString(SwapWordBytes(content)).Trim();
+                return;
+            }
+
             Registers[RegisterKey(address) ?? address.ToString("X4")] = Hex.FromBytes(content);
         }
+
+        private static byte[] SwapWordBytes(byte[] data) => data.Select((b, i) => data[i ^ 1]).ToArray();
 
         private string RegisterKey(uint address) => Registers.Keys.FirstOrDefault(k => Convert.ToUInt32(k, 16) == address);
     }

@@ -179,6 +179,8 @@ namespace Windows.Devices.Bluetooth.Simulation
             }
 
             SetText(FirmwareVersionRegister, _image.Take(16).ToArray());
+            // The sensor restarts on the new firmware: the update register holds its bank again.
+            SetWords(FirmwareUpdateRegister, SimulatedRadio.Hex(Registers[FirmwareUpdateRegister]));
             _image.Clear();
             return 0x06;
         }

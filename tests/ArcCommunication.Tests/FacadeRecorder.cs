@@ -37,7 +37,7 @@ namespace ArcCommunication.Tests
         public static FacadeRecorder Native(string devicesFile = null)
         {
             Environment.SetEnvironmentVariable("ARCCOMLIB_DEVICES", devicesFile ?? DevicesFile);
-            var native = new FacadeRecorder(loggingFactory => new NativeSupportedChannelsProvider(new SchedulerManager(), loggingFactory));
+            var native = new FacadeRecorder(loggingFactory => new NativeSupportedChannelsProvider(loggingFactory));
             native.Facade.SetSupportedComPorts(new List<SupportedComPort>
             {
                 new SupportedComPort { ManufacturerName = "FTDI", ProductName = "USB-RS485 Cable" }

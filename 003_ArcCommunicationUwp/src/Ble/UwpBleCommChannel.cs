@@ -243,7 +243,15 @@ namespace Arc.Communication.Uwp.Ble
             }
 
             var updater = new SensorFwUpdater(device, new FileHandler(_loggingFactory), _loggingFactory);
-            return Task.Run(() => updater.ExecuteFwOperation(onlyValidate, path, opLevelString, opLevelPwd, progressCallback)).Result;
+            try
+            {
+                return Task.Run(() => updater.ExecuteFwOperation(onlyValidate, path, opLevelString, opLevelPwd, progressCallback)).Result;
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Error on the sensor firmware " + (onlyValidate ? "validation" : "update"));
+                return new SensorFirmwareUpdateResult(ErrorCodes.C_ERRC_FWUPDATE_FAILED);
+            }
         }
 
         #endregion

@@ -148,7 +148,7 @@ namespace Arc.Communication.Uwp.Fw
                     var sensorBank = await GetBtSensorBank();
 
                     // When the bank ID cannot be read, the map stays empty and First() below
-                    // throws.
+                    // throws; UwpBleCommChannel returns C_ERRC_FWUPDATE_FAILED for it.
                     if (sensorBank.Item1 == 0)
                     {
                         _dataMap.Add(sensorBank.Item2, new List<byte>());

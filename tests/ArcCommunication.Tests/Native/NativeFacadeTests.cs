@@ -88,6 +88,28 @@ namespace ArcCommunication.Tests.Native
         }
 
         [Fact]
+        public async Task LostSensorIsDisconnectedWhileAnotherChannelDisconnects()
+        {
+            var devices = Path.GetTempFileName();
+            File.WriteAllText(devices, @"{ ""comPorts"": [
+                { ""comPortNumber"": 3, ""manufacturerName"": ""FTDI"", ""productName"": ""USB-RS485 Cable"", ""device"": ""rs485"",
+                  ""sensors"": [ { ""measuringPoint"": ""PIPE-1"", ""modbusAddress"": 1, ""registers"": { ""0800"": ""0001"" } } ] },
+                { ""comPortNumber"": 4, ""device"": ""zigbee"",
+                  ""sensors"": [ { ""measuringPoint"": ""LOST-2"", ""rfAddress"": ""ESIzRFVmd4g="", ""registers"": { ""1000"": ""41C80000"" } } ] } ] }");
+            using var native = FacadeRecorder.Native(devices);
+            native.Facade.RegisterForSensorConnectionEvents(native);
+            var lost = native.Sensor("LOST-2");
+            var wired = native.Sensor("PIPE-1");
+
+            Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.ConnectToSensor(lost));
+            Assert.Equal(ErrorCodes.C_ERRC_OK, (await native.Facade.ReadRegister(lost, 0x1000, 2)).Item1);
+            Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.ConnectToSensor(wired));
+            Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.DisconnectFromSensor(wired));
+
+            Assert.True(native.WaitFor(() => native.Events.Contains("LOST-2 DisconnectedSuccessfully"), 20000));
+        }
+
+        [Fact]
         public void SensorFirmwareValidationAndUpdate()
         {
             using var native = FacadeRecorder.Native();

@@ -100,7 +100,9 @@ namespace ArcCommunication.Tests.Uwp
         [Fact]
         public void FirmwareValidationRulesRefuseUnsuitedFiles()
         {
-            using var uwp = Facade(Sensor40("TANK-4"));
+            var withoutBank = Sensor40("TANK-8", "C4:7F:51:00:00:48");
+            withoutBank.Registers.Clear();
+            using var uwp = Facade(Sensor40("TANK-4"), withoutBank);
             var sensor = uwp.Sensor("TANK-4");
             var scanMode = SensorScanMode.GetDefaultManualScanMode();
             int Validate(string name, string version, string min, string max, string bootLoader = "BL.02.00")
@@ -112,6 +114,8 @@ namespace ArcCommunication.Tests.Uwp
             Assert.Equal(ErrorCodes.eError_fileWrongFW, Validate("LDOUH_0120.hex", "LDOUH.03.0120", "LDOUH.02.0000", "LDOUH.04.9999"));
             Assert.Equal(ErrorCodes.eError_fileWrongFW, Validate("ODOUH_0120.hex", "ODOUH.05.0120", "ODOUH.05.0000", "ODOUH.05.9999"));
             Assert.Equal(ErrorCodes.eError_fileWrongFW, Validate("ODOUH_0120.hex", "ODOUH.02.0120", "ODOUH.01.0000", "ODOUH.02.9999"));
+            sensor = uwp.Sensor("TANK-8");
+            Assert.Equal(ErrorCodes.C_ERRC_FWUPDATE_FAILED, Validate("ODOUH_0120.hex", "ODOUH.03.0120", "ODOUH.02.0000", "ODOUH.04.9999"));
         }
 
         [Fact]
