@@ -543,9 +543,9 @@ namespace Arc.Communication.NativeWrapper
                                    if (comResult == ComLibWrapperErrorCode.mCOM_Success)
                                    {
                                      // A link counts as Connected only when the dongle reports
-                                     // RfStatusSetOnSensorCommunication. Every other reported
+                                     // RfStatusSetOnMobileCommunication. Every other reported
                                      // value maps to Disconnected.
-                                     currentConnectionState = (status == RfStatus.RfStatusSetOnSensorCommunication)
+                                     currentConnectionState = (status == RfStatus.RfStatusSetOnMobileCommunication)
                                                                 ? ConnectionState.ConnectedSuccessfully
                                                                 : ConnectionState.DisconnectedSuccessfully;
                                    }

@@ -436,6 +436,7 @@ namespace Arc.Communication.NativeWrapper
                     // The sensor is connected on ConnectToSensor state -> just set to disconnected
                     if (!CommunicationAvailable)
                     {
+                        ConnectedSensor = null;
                         UpdateConnectionState(sensor);
                         return (int)ReturnValues.ErrComChannelNotAvailable;
                     }
@@ -698,11 +699,12 @@ namespace Arc.Communication.NativeWrapper
             int ret = await Task.Run(() => ArcComLibCall(config, writeArcComLibFunc, out object _));
 
             // now we need to update the Sensor measuring point
-            if (regAddr == 0x640 && ret == (int)ReturnValues.Ok && ConnectedSensor is not null)
+            var connectedSensor = ConnectedSensor;
+            if (regAddr == 0x640 && ret == (int)ReturnValues.Ok && connectedSensor is not null)
             {
                 var array = Helper.ExchangeByteArrayOneByOne(regContent, 0, regContent.Length);
                 var name = Encoding.Default.GetString(array).Trim();
-                ConnectedSensor.MeasuringPoint = name;
+                connectedSensor.MeasuringPoint = name;
             }
 
             return ret;

@@ -254,7 +254,7 @@ namespace Arc.Communication.Common
         ///     Under remaining conditions the application needs to create a new instance of SensorLogic as the sapi has to be
         ///     deinitialized!
         /// </remarks>
-        public async void Exit()
+        public async Task Exit()
         {
             _logger.Debug("SensorLogic Exit method  enter");
 

@@ -34,16 +34,15 @@ namespace Arc.Communication.Common
 
         #endregion //constants, enums
 
-        #region static fields
+        #region scan timer fields
 
         /// <summary>
-        /// Static, so the lock and the activated flag are shared by every instance of this class,
-        /// not held per scanner.
+        /// Held per scanner, so each instance arms and stops its own timer.
         /// </summary>
-        private static readonly object ScanTimerLock = new object();
-        private static bool _scanTimerActivated;
+        private readonly object ScanTimerLock = new object();
+        private bool _scanTimerActivated;
 
-        #endregion //static fields
+        #endregion //scan timer fields
 
         #region fields
 

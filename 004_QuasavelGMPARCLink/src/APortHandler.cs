@@ -174,7 +174,7 @@ namespace Quasavel.GMP.ARCLink
         /// </summary>
         public bool ActiveRecByte
         {
-            get { return activeRecData; }
+            get { return activeRecByte; }
         }
         
         /// <summary>

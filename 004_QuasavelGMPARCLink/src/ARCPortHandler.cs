@@ -75,7 +75,7 @@ namespace Quasavel.GMP.ARCLink
                 }
                 catch (Exception) { }
 
-                port.Dispose();
+                port?.Dispose();
 
                 return false;
             }
@@ -170,11 +170,10 @@ namespace Quasavel.GMP.ARCLink
             lock (this)
             {
                 port.DiscardInBuffer();
+                recptr = 0;
 
                 port.Write(ASCII_data.buffer, 0, ASCII_data.length);
             }
-
-            recptr = 0;
 
         } //end sendRequest
 
@@ -275,7 +274,7 @@ namespace Quasavel.GMP.ARCLink
                 if (temp.length == 0)
                 {
                     ret = new byte[0];
-                    break;
+                    continue;
                 }
 
                 ret = new byte[temp.length];

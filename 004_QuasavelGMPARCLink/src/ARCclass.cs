@@ -153,6 +153,7 @@ namespace Quasavel.GMP.ARCLink
                                     value = enc.GetString(content, p, m);
                                     break;
                                 default:
+                                    p += l;
                                     continue;
                             }
                             break;

@@ -162,7 +162,7 @@ namespace Quasavel.GMP.ARCLink
                 return false;
             }
             ret = Get_Set_Local_RF_Status(RF_Status.RF_Set_Handheld_Communication);
-            if (ret == null || ret[0] != 0x40)
+            if (ret == null || ret.Length == 0 || ret[0] != 0x40)
             {
                 return false;
             }
@@ -194,7 +194,8 @@ namespace Quasavel.GMP.ARCLink
         #region Functions
         public void getConnectionStatus()
         {
-            BLEConnectionStatus = Get_Set_Local_RF_Status(RF_Status.RF_Read_actual_status)[0];
+            byte[] rfStatus = Get_Set_Local_RF_Status(RF_Status.RF_Read_actual_status);
+            BLEConnectionStatus = rfStatus.Length == 0 ? (byte)0x00 : rfStatus[0];
             if (BLEConnectionStatus == 0x20)
             {
                 currentHandheld.link_id = 0x00;
@@ -641,6 +642,7 @@ namespace Quasavel.GMP.ARCLink
                                     if (numRetrys == 0)
                                     {
                                         // ABORT
+                                        aborted = true;
                                         break;
                                     }
                                 }
@@ -657,6 +659,10 @@ namespace Quasavel.GMP.ARCLink
                             int perc = (100 * offset) / datasize;
                             callback(perc, ((offset / 1024).ToString() + "kB / " + ((datasize / 1024) + 1).ToString() + "kB"));
                         }
+                    }
+                    if (aborted)
+                    {
+                        break;
                     }
                     if (time.ElapsedMilliseconds > 500)
                     {
@@ -833,7 +839,10 @@ namespace Quasavel.GMP.ARCLink
                             }
                         }
                         byte[] crcBlock = addCRC(dataBytes);
-                        Upload_Data_Container(currentHandheld.link_id, block, crcBlock);
+                        if (Upload_Data_Container(currentHandheld.link_id, block, crcBlock)?[1] != 0x06)
+                        {
+                            throw new ArcException("Upload ArcFile NAK", ArcException.ExcLevel.Critical);
+                        }
                         if (callback != null)
                         {
                             int perc = ((block + 1) * 0x3E * 100) / fileLength;

@@ -92,8 +92,7 @@ namespace NativeExample
             Console.WriteLine($"read from mobile: {facade.ReadFromMobile(out data)}, {BitConverter.ToString(data ?? new byte[0])}");
             Console.WriteLine("stop mobile scan: " + facade.StopMobileScan());
 
-            facade.Exit();
-            Thread.Sleep(500);
+            facade.Exit().Wait();
             Console.WriteLine("exit");
         }
 

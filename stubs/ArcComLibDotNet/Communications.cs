@@ -144,8 +144,8 @@ namespace ArcComLibDotNet
         }
 
         /// <summary>
-        /// The dongle answers a get (0) with its RF state: 16 while a phone is linked, 64 while it
-        /// waits for one in mobile mode, 32 otherwise.
+        /// The dongle answers a get (0) with its RF state: 64 while a phone is linked, 16 in sensor
+        /// mode, 32 otherwise.
         /// </summary>
         public int GetSetRfStatusOfDongle(byte status, ref byte response)
         {
@@ -154,8 +154,8 @@ namespace ArcComLibDotNet
                 return (int)ReturnValues.ErrComPortNotOpen;
             }
 
-            response = PhoneConnected ? RfOnSensorCommunication
-                : _mode == DongleMode.Mobile && _advertisedName != null ? RfOnMobileCommunication : RfOff;
+            response = PhoneConnected ? RfOnMobileCommunication
+                : _mode == DongleMode.Sensor ? RfOnSensorCommunication : RfOff;
             return 0;
         }
 

@@ -142,11 +142,12 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         }
 
         /// <summary>
-        /// A connectable advertisement brings the phone, shortly after, on another thread.
+        /// The radio reports the started advertisement on another thread, as does the phone that
+        /// a connectable advertisement brings shortly after.
         /// </summary>
         public void StartAdvertising(GattServiceProviderAdvertisingParameters parameters)
         {
-            AdvertisementStatusChanged?.Invoke(this, new GattServiceProviderAdvertisementStatusChangedEventArgs(GattServiceProviderAdvertisementStatus.Started));
+            Task.Run(() => AdvertisementStatusChanged?.Invoke(this, new GattServiceProviderAdvertisementStatusChangedEventArgs(GattServiceProviderAdvertisementStatus.Started)));
             var phone = SimulatedRadio.Current.Phone;
             if (phone != null && parameters.IsConnectable)
             {

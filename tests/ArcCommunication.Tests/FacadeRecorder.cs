@@ -22,13 +22,15 @@ namespace ArcCommunication.Tests
         public static readonly string DevicesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.json");
 
         public readonly ICommunicationFacade Facade;
+        public readonly ISupportedChannelsProvider Provider;
         public readonly List<string> Events = new List<string>();
         public readonly List<SensorScanData> Found = new List<SensorScanData>();
 
         public FacadeRecorder(Func<LoggingFactory, ISupportedChannelsProvider> provider)
         {
             var loggingFactory = new LoggingFactory();
-            Facade = new CommunicationFactory(loggingFactory).GetCommunicationHandler(provider(loggingFactory));
+            Provider = provider(loggingFactory);
+            Facade = new CommunicationFactory(loggingFactory).GetCommunicationHandler(Provider);
         }
 
         /// <summary>

@@ -21,17 +21,16 @@ namespace Arc.Communication.Common.Data
 
         #region Public Methods
         /// <summary>
-        /// Throws when any of the strings is null; unchecked lets the multiply wrap instead of
-        /// overflowing.
+        /// A null string adds 0; unchecked lets the multiply wrap instead of overflowing.
         /// </summary>
         public override int GetHashCode()
         {
             unchecked
             {
                 var hash = 17;
-                hash = hash * 23 + ManufacturerName.GetHashCode();
-                hash = hash * 23 + ProductName.GetHashCode();
-                hash = hash * 23 + FriendlyName.GetHashCode();
+                hash = hash * 23 + (ManufacturerName?.GetHashCode() ?? 0);
+                hash = hash * 23 + (ProductName?.GetHashCode() ?? 0);
+                hash = hash * 23 + (FriendlyName?.GetHashCode() ?? 0);
                 hash = hash * 23 + Port.GetHashCode();
                 return hash;
             }

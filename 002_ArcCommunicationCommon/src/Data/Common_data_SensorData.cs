@@ -158,8 +158,8 @@ public class SensorScanData
   {
     string full = ((int)this.CommunicationType).ToString();
 
-    // ToBase64String throws on a null RfAddress, so RfAddress must be set before hashing.
-    string rfAddr = System.Convert.ToBase64String(this.RfAddress);
+    // A scan without RfAddress hashes like one with an empty address, as Equals compares them.
+    string rfAddr = System.Convert.ToBase64String(this.RfAddress ?? new byte[0]);
     if (!string.IsNullOrEmpty(rfAddr))
     {
       full += rfAddr;
@@ -194,15 +194,17 @@ public class SensorScanData
 
     bool result = this.CommunicationType == otherBroadcastData.CommunicationType;
 
-    // Both RfAddress arrays must be non-null here; a length mismatch returns before the
+    // A missing RfAddress counts as an empty one; a length mismatch returns before the
     // element-by-element comparison runs.
-    if (this.RfAddress.Length != otherBroadcastData.RfAddress.Length)
+    var rfAddress = this.RfAddress ?? new byte[0];
+    var otherRfAddress = otherBroadcastData.RfAddress ?? new byte[0];
+    if (rfAddress.Length != otherRfAddress.Length)
     {
       return false;
     }
 
-    if (this.RfAddress
-        .Where((item, index) => item != otherBroadcastData.RfAddress[index])
+    if (rfAddress
+        .Where((item, index) => item != otherRfAddress[index])
         .Any())
     {
       return false;

@@ -181,7 +181,7 @@ namespace Arc.Communication.Common.Fw
                     return false;
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 _logger.Error(ex, "Data cannot be read!");
                 return false;
@@ -466,8 +466,9 @@ namespace Arc.Communication.Common.Fw
             pState.ByteCount += 2;
 
             // Gaps between records are filled with 0xff, assuming each earlier record covered 16
-            // bytes; for example going from 0x0000 to 0x0030 adds 32 fill bytes.
-            if (address - pState.LastAddress > 16)
+            // bytes; for example going from 0x0000 to 0x0030 adds 32 fill bytes. A record below
+            // the previous one adds none.
+            if (address > pState.LastAddress + 16)
             {
                 for (var j = 0; j < (address - pState.LastAddress - 16); j++)
                 {

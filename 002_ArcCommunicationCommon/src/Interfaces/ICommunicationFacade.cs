@@ -22,7 +22,7 @@ public interface ICommunicationFacade
   /// meaningful only when the code reports success.
   /// </summary>
   void StopAdvertiserScan();
-  void Exit();
+  Task Exit();
   int GetAvailComPorts(out List<AvailComPort> comPorts);
   int GetComPorts(out List<AvailComPort> comPorts, bool onlyAvailable);
   int SetSupportedComPorts(List<SupportedComPort> comPorts);

@@ -205,6 +205,10 @@ namespace Arc.Communication.Uwp.Ble
 
                     resultCode = registerValueData == null ? 111 : 0;
                 }
+                else
+                {
+                    resultCode = 112;
+                }
 
                 return new Tuple<int, byte[]>(resultCode, registerValueData);
             }
@@ -293,6 +297,8 @@ namespace Arc.Communication.Uwp.Ble
 
         public async Task<Tuple<int, byte[]>> SendData(byte[] command, int failureErrorCode, bool ignoreResponse = false)
         {
+            ReceivedData receivedData = null;
+
             try
             {
                 if (_txCharacteristic == null)
@@ -300,11 +306,11 @@ namespace Arc.Communication.Uwp.Ble
                     return new Tuple<int, byte[]>(failureErrorCode, null);
                 }
 
-                ReceivedData receivedData = null;
-
                 lock (_syncObj)
                 {
-                    if (!ignoreResponse)
+                    // Only a notification completes a queued entry, so without notifications none
+                    // is queued.
+                    if (!ignoreResponse && _supportsNotifications)
                     {
                         receivedData = new ReceivedData { SyncEvent = new ManualResetEvent(false), ErrorCodes = failureErrorCode };
                         _queue.Enqueue(receivedData);
@@ -314,6 +320,7 @@ namespace Arc.Communication.Uwp.Ble
                 var write = await _txCharacteristic.WriteValueWithResultAsync(command.AsBuffer(), _supportsNotifications ? GattWriteOption.WriteWithoutResponse : GattWriteOption.WriteWithResponse);
                 if (write.Status != GattCommunicationStatus.Success)
                 {
+                    RemoveFromQueue(receivedData);
                     return new Tuple<int, byte[]>(failureErrorCode, null);
                 }
 
@@ -345,10 +352,7 @@ namespace Arc.Communication.Uwp.Ble
                     return receivedData.Data;
                 }
 
-                lock (_syncObj)
-                {
-                    _queue.Dequeue();
-                }
+                RemoveFromQueue(receivedData);
 
                 return new Tuple<int, byte[]>(failureErrorCode, null);
             }
@@ -358,8 +362,29 @@ namespace Arc.Communication.Uwp.Ble
             }
             catch (Exception ex)
             {
+                RemoveFromQueue(receivedData);
                 Logger.Error(ex, "Error on SendData!");
                 return new Tuple<int, byte[]>(failureErrorCode, null);
+            }
+        }
+
+        /// <summary>
+        /// Drops this request's entry, if a notification has not taken it yet; the entries of
+        /// other requests keep their order.
+        /// </summary>
+        private void RemoveFromQueue(ReceivedData receivedData)
+        {
+            lock (_syncObj)
+            {
+                var count = _queue.Count;
+                for (var i = 0; i < count; i++)
+                {
+                    var entry = _queue.Dequeue();
+                    if (entry != receivedData)
+                    {
+                        _queue.Enqueue(entry);
+                    }
+                }
             }
         }
 
@@ -565,6 +590,15 @@ namespace Arc.Communication.Uwp.Ble
             var isArcWi3G = ScanDataFacade.IsArcWi3G();
             var supportEncryptedRxTx = !isArcWi3G && _bleSupportedEncryptions.Contains(BluetoothFeature.SensorRxEncryption) ||
                                        isArcWi3G && _bleSupportedEncryptions.Contains(BluetoothFeature.RequestSensorAndDataRxEncryption);
+
+            // The characteristics of an earlier connection, and the handler on its RX, are dropped.
+            if (_rxCharacteristic != null)
+            {
+                _rxCharacteristic.ValueChanged -= RxCharacteristic_ValueChanged;
+            }
+
+            _txCharacteristic = null;
+            _rxCharacteristic = null;
 
             foreach (var characteristic in characteristics)
             {

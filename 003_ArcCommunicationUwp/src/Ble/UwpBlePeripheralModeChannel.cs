@@ -114,7 +114,9 @@ namespace Arc.Communication.Uwp.Ble
 
                 try
                 {
-                    task = ServiceProviderInitAsync();
+                    // The initialisation runs on the thread pool, so its continuations do not wait
+                    // for the caller's synchronization context, which this wait blocks.
+                    task = Task.Run(ServiceProviderInitAsync);
                     // Initialisation gets 5000 ms. A fault inside the task surfaces here, wrapped
                     // in an AggregateException, and yields 118.
                     succes = task.Wait(5000);
@@ -411,6 +413,9 @@ namespace Arc.Communication.Uwp.Ble
                     return;
                 }
 
+                // No subscriber and no session: nothing changes.
+                if (sender.SubscribedClients.Count == 0) return;
+
                 // Only the first active session is adopted. Later subscribers do not replace a
                 // current session.
                 if (_currentGattSession == null)
@@ -493,6 +498,7 @@ namespace Arc.Communication.Uwp.Ble
                 if (_ignoreRead) return;
             }
 
+            var stored = false;
             try
             {
                 // The deferral keeps the write request valid while GetRequestAsync is awaited. It
@@ -525,6 +531,7 @@ namespace Arc.Communication.Uwp.Ble
                         }
 
                         _transferProvider.AddNewData(readBytes);
+                        stored = true;
 
                         if (_logger.IsMobileConnectionEnhancedLoggingEnabled())
                         {
@@ -544,16 +551,18 @@ namespace Arc.Communication.Uwp.Ble
             }
             catch (Exception e)
             {
-                // Any failure while reading the request tears down the service. The finally block
-                // below still releases a waiting writer.
+                // Any failure while reading the request tears down the service. A waiting writer
+                // is not released and times out.
                 _logger.Error(e, "Exception on characteristic write data. Mobile Scan has to be stopped.");
                 StopMobileScan();
             }
             finally
             {
-                // This runs for every handled write, including a null request or an exception. A
-                // waiting WriteToMobileAsync then returns 0 even if no data was queued.
-                _dataReceived.Set();
+                // A waiting WriteToMobileAsync is released only once the reply data is stored.
+                if (stored)
+                {
+                    _dataReceived.Set();
+                }
             }
 
 

@@ -119,9 +119,9 @@ namespace Arc.Communication.Uwp.Ble
             }
 
             var functionCode = data[0];
-            // Any non-zero leading byte sets the flag, and it is never cleared again for this
-            // instance.
-            if (functionCode > 0)
+            // Only the high nibble carries the flag (the low one is the function code); once set,
+            // it is never cleared again for this instance.
+            if ((functionCode & 0xF0) != 0)
             {
                 _isArcWi3G = true;
             }
@@ -182,8 +182,8 @@ namespace Arc.Communication.Uwp.Ble
             _hasBle50LegacyAdvData = true;
             _lastAdvertisingDataReceivedTimestamp = Environment.TickCount;
 
-            // Only the low nibble selects the block; the high nibble may carry other bits, which
-            // is why CheckFunctionCodeForArcWi3G looks at the whole byte separately.
+            // Only the low nibble selects the block; the high nibble carries the flag that
+            // CheckFunctionCodeForArcWi3G reads.
             var functionCode = data[0] & 15;
 
             try
@@ -375,6 +375,7 @@ namespace Arc.Communication.Uwp.Ble
             {
                 MeasuringPoint = measuringPoint;
                 ResetScanDataReception();
+                _firstDiscovery = true;
             }
         }
 
@@ -390,6 +391,7 @@ namespace Arc.Communication.Uwp.Ble
             {
                 SensorType = sensorType;
                 ResetScanDataReception();
+                _firstDiscovery = true;
             }
         }
 

@@ -147,11 +147,14 @@ namespace Arc.Communication.Uwp.Fw
 
                     var sensorBank = await GetBtSensorBank();
 
-                    // When the bank ID cannot be read, the map stays empty and First() below
-                    // throws; UwpBleCommChannel returns C_ERRC_FWUPDATE_FAILED for it.
+                    // When the bank ID cannot be read, the read error is returned.
                     if (sensorBank.Item1 == 0)
                     {
                         _dataMap.Add(sensorBank.Item2, new List<byte>());
+                    }
+                    else
+                    {
+                        return new SensorFirmwareUpdateResult(sensorBank.Item1);
                     }
                 }
 
@@ -271,8 +274,8 @@ namespace Arc.Communication.Uwp.Fw
                     _logger.Debug("Start FW update step " + executionCount);
 
                     // The first update code sets the sensor rebooting; its result is ignored
-                    // because the link is expected to drop.
-                    await SendFwUpdateCode(mapElement.Key, true);
+                    // because the link is expected to drop. A later one must succeed.
+                    error = await SendFwUpdateCode(mapElement.Key, executionCount == 1);
 
                     if (executionCount == 1)
                     {
@@ -423,7 +426,7 @@ namespace Arc.Communication.Uwp.Fw
                     // The last 10% of progress covers a fixed 20 s wait while the sensor restarts.
                     var progress = (90 + i);
                     progressCallback?.Invoke(progress);
-                    Thread.Sleep(2000);
+                    await Task.Delay(2000);
                 }
             }
 
@@ -542,11 +545,11 @@ namespace Arc.Communication.Uwp.Fw
                 progressCallback?.Invoke((90 * blockNumber) / blockTotal);
                 error = await fwPackageManager.TrySendPackage(packageData, packetNumber, 8);
 
-                // Only a cancel stops the loop; other errors move on to the next block and only
-                // the last error is returned.
-                if (error == 0x43)
+                // A block that still fails after its retries, or a cancel, stops the loop and its
+                // error is returned.
+                if (error != 0)
                 {
-                    _logger.Error("Firmware update was canceled!");
+                    _logger.Error("Firmware update was canceled! Error = " + error);
                     break;
                 }
 

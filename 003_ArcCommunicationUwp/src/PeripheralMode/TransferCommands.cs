@@ -18,7 +18,7 @@ namespace Arc.Communication.Uwp.PeripheralMode
         RequestDeviceName = 0b00110000,
         ResponseDeviceName = 0b10110000,
 
-        RequestDeviceId = 0b01010101,
+        RequestDeviceId = 0b00111001,
         ResponseDeviceId = 0b10111001,
 
         #region Request file list count sequence

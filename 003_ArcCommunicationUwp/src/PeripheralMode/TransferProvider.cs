@@ -1,5 +1,6 @@
 using Arc.Common.Interfaces;
 using Arc.Communication.Common.Interfaces;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -18,7 +19,10 @@ namespace Arc.Communication.Uwp.PeripheralMode
         private const int MaxPackagesCount = 254;
         private readonly ILoggingAdapter _logger;
         private readonly IMobileCommunicationTimeOuts _mobileCommunicationTimeOuts;
-        private readonly Dictionary<uint, List<byte>> _dictionaryWithData = new Dictionary<uint, List<byte>>();
+        /// <summary>
+        /// Concurrent, because WaitForNextData polls it while the receive thread adds packages.
+        /// </summary>
+        private readonly ConcurrentDictionary<uint, List<byte>> _dictionaryWithData = new ConcurrentDictionary<uint, List<byte>>();
         private uint _dataCounter;
 
         public TransferProvider(IMobileCommunicationTimeOuts mobileCommunicationTimeOuts, ILoggingFactory loggingFactory)
@@ -77,7 +81,7 @@ namespace Arc.Communication.Uwp.PeripheralMode
                     }
                     else
                     {
-                        _dictionaryWithData.Add(countDownIndex, new List<byte>(data));
+                        _dictionaryWithData.TryAdd(countDownIndex, new List<byte>(data));
                     }
                 }
 
@@ -101,7 +105,7 @@ namespace Arc.Communication.Uwp.PeripheralMode
             _dictionaryWithData.Clear();
             _dataCounter = 0;
             const uint packageIndex = 0;
-            _dictionaryWithData.Add(packageIndex, new List<byte>(data));
+            _dictionaryWithData.TryAdd(packageIndex, new List<byte>(data));
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using ArcLinkDongle;
 using Quasavel.GMP.ARCLink;
 using Xunit;
@@ -18,9 +19,41 @@ namespace ArcCommunication.Tests.ArcLink
             return new HandheldFile { Type = type, Id = id, Name = name, Date = new DateTime(2026, 11, 30, 10, 15, 0), Data = data };
         }
 
-        private static ArcCommHandler Open(string firmware, params HandheldFile[] files)
+        /// <summary>
+        /// A dongle that stays silent to one command and loses one download packet.
+        /// </summary>
+        private sealed class FaultyDongle : DonglePortHandler
         {
-            var port = new DonglePortHandler(new List<Dongle>
+            public byte? SilentTo;
+            public int LostPacket = -1;
+
+            public FaultyDongle(List<Dongle> dongles) : base(dongles)
+            {
+            }
+
+            public override void SendRequest(byte[] msg)
+            {
+                if (msg[0] != SilentTo)
+                {
+                    base.SendRequest(msg);
+                }
+            }
+
+            public override byte[][] ReadBufferArray()
+                => base.ReadBufferArray().Where(m => !(m[1] == 0xB1 && m[2] == LostPacket)).ToArray();
+        }
+
+        private static ArcCommHandler Open(string firmware, params HandheldFile[] files) => Open(new DonglePortHandler(Dongles(firmware, files)));
+
+        private static ArcCommHandler Open(DonglePortHandler port)
+        {
+            port.OpenPort("COM6");
+            return new ArcCommHandler(port, (percent, text) => { });
+        }
+
+        private static List<Dongle> Dongles(string firmware, params HandheldFile[] files)
+        {
+            return new List<Dongle>
             {
                 new Dongle
                 {
@@ -32,22 +65,24 @@ namespace ArcCommunication.Tests.ArcLink
                         new Handheld { Link = 7, Name = "ARC View 2" }
                     }
                 }
-            });
-            port.OpenPort("COM6");
-            return new ArcCommHandler(port, (percent, text) => { });
+            };
         }
 
-        private static ArcCommHandler Zigbee(params HandheldFile[] files)
+        private static ArcCommHandler Zigbee(params HandheldFile[] files) => Zigbee(new DonglePortHandler(Dongles("WLCZB 02 V1.04", files)));
+
+        private static ArcCommHandler Zigbee(DonglePortHandler port)
         {
-            var arc = Open("WLCZB 02 V1.04", files);
+            var arc = Open(port);
             arc.GetHandheldList(false);
             arc.ConnectHandheld(arc.ArcTable[0]);
             return arc;
         }
 
-        private static ArcCommHandler Bluetooth(params HandheldFile[] files)
+        private static ArcCommHandler Bluetooth(params HandheldFile[] files) => Bluetooth(new DonglePortHandler(Dongles("WLCGB 01 V2.10", files)));
+
+        private static ArcCommHandler Bluetooth(DonglePortHandler port)
         {
-            var arc = Open("WLCGB 01 V2.10", files);
+            var arc = Open(port);
             arc.SetUSBDongleState_BT();
             arc.SetUSBDongleState_BT();
             arc.getConnectionStatus();
@@ -65,6 +100,10 @@ namespace ArcCommunication.Tests.ArcLink
             Assert.True(bluetooth.SetUSBDongleState_BT());
             Assert.True(bluetooth.GetFirmwareVersion_BT());
             Assert.False(Open("WLCZB 02 V1.04").GetFirmwareVersion_BT());
+
+            // A dongle that does not answer the RF status request.
+            Assert.False(Open(new FaultyDongle(Dongles("WLCZB 02 V1.04")) { SilentTo = 0x48 }).SetUSBDongleState_ZB());
+            Assert.Equal(0, Bluetooth(new FaultyDongle(Dongles("WLCGB 01 V2.10")) { SilentTo = 0x48 }).CurrentHandheld.link_id);
         }
 
         [Fact]
@@ -157,6 +196,13 @@ namespace ArcCommunication.Tests.ArcLink
             arc.Download_File_BT(ref listed);
 
             Assert.Equal(file.Data, listed.Content);
+
+            // A block that stays incomplete ends the download after its retries.
+            arc = Bluetooth(new FaultyDongle(Dongles("WLCGB 01 V2.10", file)) { LostPacket = 3 });
+            arc.ListArcFiles_BT(ContainerType.Calibration);
+            listed = arc.ArcFiles[0];
+            var download = Task.Run(() => Assert.Throws<TimeoutException>(() => arc.Download_File_BT(ref listed)));
+            Assert.True(download.Wait(20000));
         }
 
         [Fact]
@@ -174,6 +220,20 @@ namespace ArcCommunication.Tests.ArcLink
             Assert.Equal("2026.12.01 08:00:00", listed.Date);
             arc.Download_File_ZB(ref listed);
             Assert.Equal(content, listed.Content);
+
+            // A data block the handheld does not acknowledge fails the upload.
+            var unacknowledged = Zigbee(new FaultyDongle(Dongles("WLCZB 02 V1.04")) { SilentTo = 0x3B });
+            bool uploaded;
+            try
+            {
+                uploaded = unacknowledged.UploadFile(upload);
+            }
+            catch (TypeInitializationException)
+            {
+                // The failure's message box cannot open without a display.
+                uploaded = false;
+            }
+            Assert.False(uploaded);
         }
 
         [Fact]

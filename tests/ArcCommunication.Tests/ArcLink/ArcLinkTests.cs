@@ -62,7 +62,8 @@ namespace ArcCommunication.Tests.ArcLink
                 0x3b, 0, 0x00, 0x03, 3, 26, 12, 14, 9, 30, 5,                              // date and time
                 0x3b, 0, 0x03, 0x00, 2, (byte)'T', (byte)'A', (byte)'N', 0,                // text
                 0x3b, 1, 0x00, 0x01, 1, 0x34, 0x12,                                        // hex words
-                0x3b, 1, 0x00, 0x01, 1, 0xCD, 0xAB                                         // same register again
+                0x3b, 1, 0x00, 0x01, 1, 0xCD, 0xAB,                                        // same register again
+                0x3b, 0, 0x00, 0x09, 3, 0x3b, 1, 0x00, 0x07, 1, 0xEF                       // unknown register
             };
 
             var values = ArcFileHandler.ParseValidation_old(content);
@@ -72,6 +73,7 @@ namespace ArcCommunication.Tests.ArcLink
             Assert.Equal("TAN", values[-0x300]);
             Assert.Equal("1234", values[1]);
             Assert.Equal("abcd", values[0x10001]);
+            Assert.Equal(5, values.Count);
             Assert.Throws<ArcException>(() => ArcFileHandler.ParseValidation_old(new byte[] { 0x3b, 2, 0, 1, 1, 0, 0 }));
         }
 

@@ -105,6 +105,20 @@ namespace ArcCommunication.Tests.Common
         }
 
         [Fact]
+        public void IdentitiesWithoutAddressOrNamesHashAndCompare()
+        {
+            var ble = new SensorScanData { CommunicationType = CommunicationType.Bluetooth, SensorType = "pH" };
+            var same = new SensorScanData { CommunicationType = CommunicationType.Bluetooth, SensorType = "pH" };
+            var addressed = new SensorScanData { CommunicationType = CommunicationType.Bluetooth, SensorType = "pH", RfAddress = new byte[] { 1 } };
+
+            Assert.Single(new HashSet<SensorScanData> { ble, same });
+            Assert.False(ble.Equals(addressed) || addressed.Equals(ble));
+            Assert.Single(new HashSet<AvailComPort> { new AvailComPort { Port = 3 }, new AvailComPort { Port = 3 } });
+            Assert.False(CommunicationType.BluetoothPeripheral.IsWiredCommunicationType());
+            Assert.True(CommunicationType.Wired2.IsWiredCommunicationType());
+        }
+
+        [Fact]
         public void IncyteDataFormatting()
         {
             var data = new IncyteData

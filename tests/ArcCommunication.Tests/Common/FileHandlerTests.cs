@@ -57,6 +57,18 @@ namespace ArcCommunication.Tests.Common
         }
 
         [Fact]
+        public void ModbusHexRecordBelowThePreviousAddsNoGap()
+        {
+            var handler = Open(Line("04002000" + "01020304") + Line("02000000" + "0A0B") + ":00000001FF\r\n");
+
+            var data = new List<byte>();
+            Assert.True(handler.FileReadHexMb(data));
+
+            Assert.Equal(48, data.Count);
+            Assert.Equal(new byte[] { 0x0A, 0x0B }, data.Skip(32).Take(2));
+        }
+
+        [Fact]
         public void ReadsSelectedBankOfBluetoothHex()
         {
             var filler = Line("10000000" + Ascii("", 16));

@@ -85,6 +85,12 @@ namespace ArcCommunication.Tests.Native
             Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.DisconnectAllSensors());
             Assert.Equal(new[] { "TANK-1 ConnectedSuccessfully", "PIPE-9 DisconnectedSuccessfully" }, native.Events.Where(e => e.Contains("Success")));
             Assert.Equal(ErrorCodes.Disconnected, await native.Facade.DisconnectFromSensor(sensor));
+
+            // A channel closed under a connected sensor releases it on disconnect.
+            Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.ConnectToSensor(sensor));
+            native.Provider.GetChannel(CommunicationType.Wired1).CloseCommunication();
+            await native.Facade.DisconnectFromSensor(sensor);
+            Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.ConnectToSensor(sensor));
         }
 
         [Fact]
@@ -198,9 +204,9 @@ namespace ArcCommunication.Tests.Native
             native.Facade.RegisterForSensorConnectionEvents(native);
             Assert.Equal(ErrorCodes.C_ERRC_OK, await native.Facade.ConnectToSensor(sensor));
 
-            native.Facade.Exit();
+            await native.Facade.Exit();
 
-            Assert.True(native.WaitFor(() => !native.Facade.IsWirelessConnectionActive()));
+            Assert.False(native.Facade.IsWirelessConnectionActive());
             Assert.Equal(ErrorCodes.ResourceBusy, (await native.Facade.ReadRegister(sensor, 0x800, 2)).Item1);
             Assert.Equal(new[] { "TANK-3 ConnectedSuccessfully" }, native.Events.Where(e => e.StartsWith("TANK")));
         }

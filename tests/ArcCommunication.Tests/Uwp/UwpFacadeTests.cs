@@ -95,6 +95,8 @@ namespace ArcCommunication.Tests.Uwp
             sensor = uwp.Sensor("TANK-7");
             uwp.Facade.ConnectToSensor(sensor).Wait();
             Assert.Equal(ErrorCodes.ReadFailed, uwp.Facade.ReadRegister(sensor, 1600, 8).Result.Item1);
+            refused.Paired = true;
+            Assert.Equal(ErrorCodes.Ok, uwp.Facade.ReadRegister(sensor, 1600, 8).Result.Item1);
         }
 
         [Fact]
@@ -115,7 +117,7 @@ namespace ArcCommunication.Tests.Uwp
             Assert.Equal(ErrorCodes.eError_fileWrongFW, Validate("ODOUH_0120.hex", "ODOUH.05.0120", "ODOUH.05.0000", "ODOUH.05.9999"));
             Assert.Equal(ErrorCodes.eError_fileWrongFW, Validate("ODOUH_0120.hex", "ODOUH.02.0120", "ODOUH.01.0000", "ODOUH.02.9999"));
             sensor = uwp.Sensor("TANK-8");
-            Assert.Equal(ErrorCodes.C_ERRC_FWUPDATE_FAILED, Validate("ODOUH_0120.hex", "ODOUH.03.0120", "ODOUH.02.0000", "ODOUH.04.9999"));
+            Assert.Equal(ErrorCodes.InvalidFunctionCode, Validate("ODOUH_0120.hex", "ODOUH.03.0120", "ODOUH.02.0000", "ODOUH.04.9999"));
         }
 
         [Fact]

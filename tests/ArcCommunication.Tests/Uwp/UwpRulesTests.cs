@@ -69,8 +69,17 @@ namespace ArcCommunication.Tests.Uwp
             scanData.SetAdvScanData(advertisements[2]);
             Assert.True(scanData.ScanDataComplete());
 
-            scanData.SetAdvScanData(Advertisements40("TANK-9")[0]);
+            // Another name or type is another sensor: all four registers are needed again.
+            var other = Advertisements40("TANK-9");
+            scanData.SetAdvScanData(other[0]);
             Assert.Equal("TANK-9", scanData.MeasuringPoint);
+            Assert.False(scanData.ScanDataComplete());
+            scanData.SetAdvScanData(other[2]);
+            Assert.False(scanData.ScanDataComplete());
+
+            scanData.ResetScanDataReception();
+            scanData.SetAdvScanData(Bytes(0x00, 0x08, 0x1F, Register("DO")));
+            scanData.SetAdvScanData(other[2]);
             Assert.False(scanData.ScanDataComplete());
         }
 
@@ -80,6 +89,7 @@ namespace ArcCommunication.Tests.Uwp
             var scanData = new UwpSensorScanData(0x1234);
 
             scanData.SetAdvScanData(Extended50("TANK-6"));
+            Assert.False(scanData.IsArcWi3G);
             scanData.SetAdvScanData(Bytes(0x13, Encoding.ASCII.GetBytes("OTHER".PadRight(16)), new byte[3]));
 
             Assert.True(scanData.ScanDataComplete() && scanData.HasExtendedAdvData && scanData.IsArcWi3G);
