@@ -124,7 +124,6 @@ namespace Arc.Communication.NativeWrapper
       var configWithDongle =
         ArcComLibCallConfig.NoConnection(GetScanMode(), (int)ErrorCode.mCOM_CommunicationNotAvailable);
 
-      object notused;
       // The steps run in a fixed order, and each one runs only if the one before it succeeded:
       // switch the dongle to mobile mode, reopen the port, start advertising. A failure changes
       // the code to a generic error and skips the remaining steps.
@@ -164,12 +163,12 @@ namespace Arc.Communication.NativeWrapper
                                    BluetoothCommunication.AdvertisingStatus.AdvertisingStart,
                                    deviceName);
 
-                                 if (comResult == 0)
+                                 if (comResult == ComLibWrapperErrorCode.mCOM_Success)
                                  {
                                    // Starts polling the link. MobileConnectionScheduler_Run skips
                                    // the RF check while a read or write happened less than 6000 ms
                                    // ago.
-                                   _schedulerManager.Start(SchedulerType.MobileConnectionScheduler, 6000);
+                                   _schedulerManager.Start(SchedulerType.MobileConnectionScheduler, ConnectTimerInterval);
                                    Logger.Debug("Mobile Connect timer started");
                                  }
                                  else
@@ -184,7 +183,7 @@ namespace Arc.Communication.NativeWrapper
                                leaveComPortOpen = (comResult == ComLibWrapperErrorCode.mCOM_Success);
                                Logger.Debug(@"StartMobileScan exited with code = " + comResult);
                                return comResult;
-                             }, out notused);
+                             }, out _);
     }
 
     public override async Task<Tuple<int, byte[]>> ReadFromMobileAsync()
@@ -206,7 +205,7 @@ namespace Arc.Communication.NativeWrapper
 
                                                                  return _communication.ReadFromMaster(ref readData);
                                                                }, 
-                                             out object notused);
+                                             out _);
 
                   if (result != ComLibWrapperErrorCode.mCOM_Success)
                   {
@@ -262,7 +261,7 @@ namespace Arc.Communication.NativeWrapper
 
                   if (result == ComLibWrapperErrorCode.mCOM_Success)
                   {
-                    result = ArcComLibCall(configWithDongle, commFunc, out object notused);
+                    result = ArcComLibCall(configWithDongle, commFunc, out _);
                   }
 
                   return result;
@@ -278,7 +277,6 @@ namespace Arc.Communication.NativeWrapper
       var configWithDongle = ArcComLibCallConfig.NoConnection(GetScanMode(),
         (int)ErrorCode.mCOM_CommunicationRemoveDeviceError);
 
-      object notused;
       return ArcComLibCall(configWithDongle, delegate(out bool leaveComPortOpen, out object result)
                                              {
                                                leaveComPortOpen = true;
@@ -309,7 +307,7 @@ namespace Arc.Communication.NativeWrapper
                                                }
 
                                                return comResult;
-                                             }, out notused);
+                                             }, out _);
     }
 
     /// <summary>
@@ -323,7 +321,6 @@ namespace Arc.Communication.NativeWrapper
 
       var configIgnoreConnection = ArcComLibCallConfig.IgnoreConnection(GetScanMode(),
                                                                         (int)ErrorCode.mCOM_CommunicationRemoveDeviceError);
-      object notused;
       int result =
         ArcComLibCall(configIgnoreConnection,
                       delegate(out bool leaveComPortOpen, out object res)
@@ -334,7 +331,7 @@ namespace Arc.Communication.NativeWrapper
                         // still null if ArcComLibCall does not run the delegate.
                         localFeatures = new List<BluetoothFeature> { BluetoothFeature.BleCsd };
                         return ComLibWrapperErrorCode.mCOM_Success;
-                      }, out notused);
+                      }, out _);
 
       features = localFeatures;
       return result;
@@ -345,13 +342,12 @@ namespace Arc.Communication.NativeWrapper
       var configWithDongle =
         ArcComLibCallConfig.NoConnection(GetScanMode(), (int)ErrorCode.mCOM_WirelessConverterFirmwareFileCheckProcessError);
 
-      object notused;
       return ArcComLibCall(configWithDongle, delegate(out bool leaveComPortOpen, out object result)
                                              {
                                                leaveComPortOpen = false;
                                                result = null;
-                                               return ((WirelessCommunication)_communication).ValidateWirelessConverterFwFile(path);
-                                             }, out notused);
+                                               return _communication.ValidateWirelessConverterFwFile(path);
+                                             }, out _);
     }
 
     public int UpdateDeviceFwFromFile(string path, ProgressCallback progressCallback)
@@ -367,8 +363,7 @@ namespace Arc.Communication.NativeWrapper
       var configWithDongle =
         ArcComLibCallConfig.NoConnection(GetScanMode(), (int)ErrorCode.mCOM_WirelessConverterFirmwareFileCheckProcessError);
 
-      object notused;
-      return ArcComLibCall(configWithDongle, commFunc, out notused);
+      return ArcComLibCall(configWithDongle, commFunc, out _);
     }
 
     public int ValidateSensorFwFile(SensorScanMode scanMode, SensorScanData sensor, string path, uint opLevel, uint opLevelPwd)
@@ -386,7 +381,6 @@ namespace Arc.Communication.NativeWrapper
       var configWithDongle =
         ArcComLibCallConfig.NoConnection(GetScanMode(), (int)ErrorCode.mCOM_WirelessConverterFirmwareFileCheckProcessError);
 
-      object notused;
       return ArcComLibCall(configWithDongle, delegate(out bool leaveComPortOpen, out object res)
                                              {
                                                leaveComPortOpen = false;
@@ -394,7 +388,7 @@ namespace Arc.Communication.NativeWrapper
 
                                                return _communication.ValidateSensorFwFile(sensorProperties, path, opLevelString,
                                                                                           opLevelPwd);
-                                             }, out notused);
+                                             }, out _);
     }
 
     public SensorFirmwareUpdateResult UpdateSensorFw(SensorScanMode scanMode, SensorScanData sensor, string path, uint opLevel,
@@ -428,8 +422,7 @@ namespace Arc.Communication.NativeWrapper
 
       ArcComLibCallConfig configWithDongle = ArcComLibCallConfig.NoConnection(GetScanMode(),
                                                                               (int)ErrorCode.mCOM_WirelessConverterFirmwareFileCheckProcessError);
-      object updateResult;
-      result = ArcComLibCall(configWithDongle, commFunc, out updateResult);
+      result = ArcComLibCall(configWithDongle, commFunc, out object updateResult);
 
       // If the delegate never ran, updateResult is null, and only the call's error code is
       // wrapped.
@@ -480,12 +473,12 @@ namespace Arc.Communication.NativeWrapper
 
     protected override int ReadArcWiProductionData(SensorProperties sensorProperties, uint dataFieldNr, out byte[] pBuffer)
     {
-      return ((WirelessCommunication)_communication).ReadArcWiAdapterProductionData(sensorProperties, dataFieldNr, out pBuffer);
+      return _communication.ReadArcWiAdapterProductionData(sensorProperties, dataFieldNr, out pBuffer);
     }
 
     protected override int ReadWirelessConverterProductionData(uint dataFieldNr, out byte[] pBuffer)
     {
-      return ((WirelessCommunication)_communication).ReadWirelessConverterProductionData(dataFieldNr, out pBuffer);
+      return _communication.ReadWirelessConverterProductionData(dataFieldNr, out pBuffer);
     }
     #endregion
 
@@ -504,7 +497,7 @@ namespace Arc.Communication.NativeWrapper
                                                 leaveComPortOpen = true;
                                                 res = null;
                                                 return _communication.GetConnectStatus(sensorProperties, ref localStatus);
-                                              }, out object notused);
+                                              }, out _);
 
       status = localStatus;
       return result;
@@ -521,7 +514,7 @@ namespace Arc.Communication.NativeWrapper
                             {
                               // While traffic is recent, the RF status is not queried, so polling
                               // does not interfere with active transfers.
-                              return duration < 6000;
+                              return duration < ConnectTimerInterval;
                             }))
       {
         _schedulerManager.GetScheduler(SchedulerType.MobileConnectionScheduler)
@@ -551,7 +544,7 @@ namespace Arc.Communication.NativeWrapper
                                    }
 
                                    return comResult;
-                                 }, out object notused2);
+                                 }, out _);
 
       // Listeners are notified only on a change and only after a successful query, so a failed
       // query keeps the last known state.

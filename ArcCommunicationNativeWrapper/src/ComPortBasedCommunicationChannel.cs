@@ -202,9 +202,9 @@ namespace Arc.Communication.NativeWrapper
             if (this.ComPort < 0)
                 return false;
 
-            // The port is opened with 1200 ms timeouts, the same value as ReadWriteTimeOut. Any
-            // nonzero return counts as failure.
-            if (communication.OpenComPort(this.ComPort, 1200, 1200, comPortSettings) != 0)
+            // The port is opened with ReadWriteTimeOut for reads and writes. Any nonzero return
+            // counts as failure.
+            if (communication.OpenComPort(this.ComPort, ReadWriteTimeOut, ReadWriteTimeOut, comPortSettings) != 0)
                 return false;
 
             return true;
@@ -498,11 +498,11 @@ namespace Arc.Communication.NativeWrapper
         private int SetOperatorLevelU(SensorProperties sensorProperties)
         {
             // The register write has no Ok check here; the caller only logs a failure.
-            var regAddr = 0x10C0;
+            uint regAddr = 0x10C0;
             // U (min) operator level
             var regContent = new byte[] { 0x00, 0x03, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
-            return GetCommunication().WriteToSensor(sensorProperties, (uint)regAddr, regContent);
+            return GetCommunication().WriteToSensor(sensorProperties, regAddr, regContent);
         }
 
         protected virtual void ResponseReceivedFromSensor(SensorScanData sensor)
@@ -693,10 +693,9 @@ namespace Arc.Communication.NativeWrapper
                 return ret;
             };
 
-            var writeArcComLibFunc = new ArcComLibFunc(ArcComLibFunc);
             var config = ArcComLibCallConfig.ConnectionRequired(_scanMode, sensor);
 
-            int ret = await Task.Run(() => ArcComLibCall(config, writeArcComLibFunc, out object _));
+            int ret = await Task.Run(() => ArcComLibCall(config, ArcComLibFunc, out object _));
 
             // now we need to update the Sensor measuring point
             var connectedSensor = ConnectedSensor;

@@ -127,14 +127,14 @@ namespace Arc.Communication.NativeWrapper
               }
             }
 
-            var chos = channel.GetComPort();
+            var chosenComPort = channel.GetComPort();
 
             // A channel keeps its current port while that port is still available. Otherwise the
             // first free port is picked, and -1 is set if none is free.
-            if (!availableComPorts.Contains(chos))
+            if (!availableComPorts.Contains(chosenComPort))
             {
               //Remove the one choosen port, to get a new one
-              activeComPorts.Remove(chos);
+              activeComPorts.Remove(chosenComPort);
               bool connected = false;
 
               //Now try to find next unused port to connect

@@ -345,7 +345,7 @@ namespace Arc.Communication.NativeWrapper
             var lastSuccessfulReadOrWriteDiff = (DateTime.UtcNow - mLastSuccessfulReadOrWrite).TotalMilliseconds;
             if (SchedulerManager.GetScheduler(SchedulerType.BackupSchedulerType).CheckCondition(() =>
             {
-                return mLastSuccessfulReadOrWrite == DateTime.MinValue || lastSuccessfulReadOrWriteDiff < 6000;
+                return mLastSuccessfulReadOrWrite == DateTime.MinValue || lastSuccessfulReadOrWriteDiff < ConnectTimerInterval;
             }))
             {
                 return true;
@@ -516,8 +516,7 @@ namespace Arc.Communication.NativeWrapper
             {
                 result = null;
                 leaveComPortOpen = false;
-                int ret1 = mCommunication.GetSensor(ref sensorProperties);
-                sensorFound = ret1 == (int)EArcComLibReturnCode.ArcComLibRetOk;
+                sensorFound = mCommunication.GetSensor(ref sensorProperties) == (int)EArcComLibReturnCode.ArcComLibRetOk;
 
                 return (int)EArcComLibReturnCode.ArcComLibRetOk;
             };
@@ -627,21 +626,21 @@ namespace Arc.Communication.NativeWrapper
                 result = null;
                 leaveComPortOpen = true;
 
-                int ret = ((AbstractCommunication)mCommunication).ConnectToSensor(sensorProperties);
+                int ret = mCommunication.ConnectToSensor(sensorProperties);
 
                 if (ret == (int)EArcComLibReturnCode.ArcComLibRetOk)
                 {
                     // On a failed read the disconnect still runs, but the read error is the code
                     // that is returned.
-                    ret = ((AbstractCommunication)mCommunication).ReadFromSensor(sensorProperties, 46522, 2, out byte[] readData);
+                    ret = mCommunication.ReadFromSensor(sensorProperties, 46522, 2, out byte[] readData);
 
                     if (ret == (int)EArcComLibReturnCode.ArcComLibRetOk)
                     {
-                        ret = ((AbstractCommunication)mCommunication).DisconnectFromSensor(sensorProperties);
+                        ret = mCommunication.DisconnectFromSensor(sensorProperties);
                     }
                     else
                     {
-                        ((AbstractCommunication)mCommunication).DisconnectFromSensor(sensorProperties);
+                        mCommunication.DisconnectFromSensor(sensorProperties);
                     }
                 }
 

@@ -12,15 +12,8 @@ namespace Arc.Communication.NativeWrapper
 {
     public class ZigbeeCommChannel : ComPortBasedCommunicationChannel, IDeviceFirmwareUpdater, IWirelessAdapterFirmwareUpdater, IZigbeeCommunicationChannel
     {
-        /// <summary>
-        /// Held as ZigbeeCommunication but cast to WirelessCommunication for production data and
-        /// converter firmware calls.
-        /// </summary>
         private readonly ArcComLibDotNet.ZigbeeCommunication _communication;
-        /// <summary>
-        /// Despite the Ms suffix, this is a TimeSpan of 2 seconds, not a millisecond count.
-        /// </summary>
-        private readonly TimeSpan _zigbeeConnectionIndicationRefreshIntervalMs = TimeSpan.FromMilliseconds(2000);
+        private readonly TimeSpan _zigbeeConnectionIndicationRefreshInterval = TimeSpan.FromMilliseconds(2000);
         private DateTime _lastZigbeeConnectionIndicationRefresh = DateTime.MinValue;
         private DateTime _lastSuccessfulReadOrWrite = DateTime.MinValue;
 
@@ -71,7 +64,7 @@ namespace Arc.Communication.NativeWrapper
             // within the last 6000 ms. Otherwise fall through to a dummy register read, which
             // costs a round trip over the wireless link.
             if (SchedulerManager.GetScheduler(SchedulerType.Periodic).CheckCondition(() =>
-                    _lastSuccessfulReadOrWrite == DateTime.MinValue || lastSuccessfulReadOrWriteDiff < 6000))
+                    _lastSuccessfulReadOrWrite == DateTime.MinValue || lastSuccessfulReadOrWriteDiff < ConnectTimerInterval))
             {
                 return true;
             }
@@ -110,7 +103,7 @@ namespace Arc.Communication.NativeWrapper
             // Throttle to one wireless refresh per 2000 ms. With a last refresh at 10:00:00.000,
             // calls before 10:00:02.000 return here.
             if (_lastZigbeeConnectionIndicationRefresh +
-                _zigbeeConnectionIndicationRefreshIntervalMs > now)
+                _zigbeeConnectionIndicationRefreshInterval > now)
             {
                 return;
             }
@@ -119,7 +112,6 @@ namespace Arc.Communication.NativeWrapper
             var arcComLibCallConfig = ArcComLibCallConfig.ConnectionRequired(scanMode, sensor);
             var sensorProperties = ConvertSensorScanDataToProperties(sensor);
 
-            object result;
             if (ArcComLibCall(arcComLibCallConfig, (out bool leaveComPortOpen, out object oResult) =>
                 {
                     oResult = null;
@@ -127,7 +119,7 @@ namespace Arc.Communication.NativeWrapper
                     // while a sensor is connected.
                     leaveComPortOpen = true;
                     return _communication.RefreshConnectionIndication(sensorProperties);
-                }, out result) == 0)
+                }, out _) == 0)
             {
                 // The timestamp moves only on success, so a failed refresh is retried on the next
                 // call instead of waiting a full interval.
@@ -143,13 +135,13 @@ namespace Arc.Communication.NativeWrapper
         protected override int ReadArcWiProductionData(ArcComLibDotNet.SensorProperties sensorProperties, uint dataFieldNr,
             out byte[] pBuffer)
         {
-            return ((ArcComLibDotNet.WirelessCommunication)_communication).ReadArcWiAdapterProductionData(
+            return _communication.ReadArcWiAdapterProductionData(
                 sensorProperties, dataFieldNr, out pBuffer);
         }
 
         protected override int ReadWirelessConverterProductionData(uint dataFieldNr, out byte[] pBuffer)
         {
-            return ((ArcComLibDotNet.WirelessCommunication)_communication).ReadWirelessConverterProductionData(
+            return _communication.ReadWirelessConverterProductionData(
                 dataFieldNr,
                 out pBuffer);
         }
@@ -167,14 +159,12 @@ namespace Arc.Communication.NativeWrapper
             var sensorProperties = ConvertSensorScanDataToProperties(sensor);
 
             var localArcWiGeneration = ArcComLibDotNet.AbstractCommunication.EArcWiType.eArcNone;
-            object result;
             int retVal = ArcComLibCall(arcComLibCallConfig,
                 (out bool leaveComPortOpen, out object oResult) =>
                 {
                     oResult = null;
                     leaveComPortOpen = true;
-                    int connect;
-                    connect = _communication.ConnectToSensor(sensorProperties);
+                    int connect = _communication.ConnectToSensor(sensorProperties);
                     if (connect == 0)
                     {
                         // A failure here keeps its own error code, and the disconnect below still
@@ -193,7 +183,7 @@ namespace Arc.Communication.NativeWrapper
                     }
 
                     return connect;
-                }, out result);
+                }, out _);
             // The out parameter is assigned after the call because the lambda cannot write to an
             // out parameter of the enclosing method.
             arcWiGeneration = (EArcWiType)localArcWiGeneration;
@@ -209,7 +199,6 @@ namespace Arc.Communication.NativeWrapper
             var arcComLibCallConfig =
                 ArcComLibCallConfig.NoConnection(GetScanMode(), BaudrateControl.NONE);
             var sensorProperties = ConvertSensorScanDataToProperties(sensor);
-            object result;
             return ArcComLibCall(arcComLibCallConfig,
                 (out bool leaveComPortOpen, out object oResult) =>
                 {
@@ -219,7 +208,7 @@ namespace Arc.Communication.NativeWrapper
                     leaveComPortOpen = false;
                     return
                         _communication.ValidateWirelessAdapterFwFile(sensorProperties, path);
-                }, out result
+                }, out _
             );
         }
 
@@ -229,7 +218,6 @@ namespace Arc.Communication.NativeWrapper
             var arcComLibCallConfig =
                 ArcComLibCallConfig.NoConnection(GetScanMode(), BaudrateControl.NONE);
             var sensorProperties = ConvertSensorScanDataToProperties(sensor);
-            object result;
             return ArcComLibCall(arcComLibCallConfig,
                 (out bool leaveComPortOpen, out object oResult) =>
                 {
@@ -238,7 +226,7 @@ namespace Arc.Communication.NativeWrapper
                     return
                         _communication.UpdateWirelessAdapter(sensorProperties, path,
                             GetInternalCallback(progressCallback));
-                }, out result
+                }, out _
             );
         }
 
@@ -246,16 +234,14 @@ namespace Arc.Communication.NativeWrapper
         {
             var arcComLibCallConfig =
                 ArcComLibCallConfig.NoConnection(GetScanMode(), BaudrateControl.NONE);
-            object result;
             return ArcComLibCall(arcComLibCallConfig,
                 (out bool leaveComPortOpen, out object oResult) =>
                 {
                     oResult = null;
                     leaveComPortOpen = false;
                     return
-                        ((ArcComLibDotNet.WirelessCommunication)_communication)
-                        .ValidateWirelessConverterFwFile(path);
-                }, out result
+                        _communication.ValidateWirelessConverterFwFile(path);
+                }, out _
             );
         }
 
@@ -266,16 +252,14 @@ namespace Arc.Communication.NativeWrapper
         {
             var arcComLibCallConfig =
                 ArcComLibCallConfig.NoConnection(GetScanMode(), BaudrateControl.NONE);
-            object result;
             return ArcComLibCall(arcComLibCallConfig,
                 (out bool leaveComPortOpen, out object oResult) =>
                 {
                     oResult = null;
                     leaveComPortOpen = false;
                     return
-                        ((ArcComLibDotNet.WirelessCommunication)_communication)
-                        .UpdateWirelessConverter(path, GetInternalCallback(progressCallback));
-                }, out result
+                        _communication.UpdateWirelessConverter(path, GetInternalCallback(progressCallback));
+                }, out _
             );
         }
     }
