@@ -15,20 +15,20 @@ namespace Arc.Communication.Common
                 return 0U;
             }
 
-            var productionDataFieldNamber = (regAddress - QuasavelSensorsArcWiProductionDataOffset) / 2;
-            if (productionDataFieldNamber < 1 || productionDataFieldNamber > 22)
+            var productionDataFieldNumber = (regAddress - QuasavelSensorsArcWiProductionDataOffset) / 2;
+            if (productionDataFieldNumber < 1 || productionDataFieldNumber > 22)
             {
                 return 0U;
             }
 
             // On 3G the numbering is shifted down by 6 from field 6 on, so 0x1000C (field 6) maps
             // to 0.
-            if (isArcWi3G && productionDataFieldNamber >= 6)
+            if (isArcWi3G && productionDataFieldNumber >= 6)
             {
-                productionDataFieldNamber -= 6;
+                productionDataFieldNumber -= 6;
             }
 
-            return productionDataFieldNamber;
+            return productionDataFieldNumber;
         }
 
         public static bool IsArcWiProductionDataRegister(uint regAddress)

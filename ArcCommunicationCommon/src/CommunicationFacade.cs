@@ -326,13 +326,13 @@ namespace Arc.Communication.Common
 
             foreach (var port in ports)
             {
-                var fiendlyName = port.FriendlyName;
+                var friendlyName = port.FriendlyName;
 
                 // Example: an empty friendly name with product "USB Serial" on port 5 becomes "USB
                 // Serial (COM5)".
-                if (string.IsNullOrEmpty(fiendlyName))
+                if (string.IsNullOrEmpty(friendlyName))
                 {
-                    fiendlyName = port.ProductName + " (COM" + port.ComPortNumber + ")";
+                    friendlyName = port.ProductName + " (COM" + port.ComPortNumber + ")";
                 }
 
                 // When two or more ports share both manufacturer and product name, the "(COMn)"
@@ -344,14 +344,14 @@ namespace Arc.Communication.Common
                 {
                     // Only the exact "(COMn)" text is removed, so a provider-supplied friendly
                     // name in another format is left unchanged.
-                    fiendlyName = fiendlyName.Replace($"(COM{port.ComPortNumber})", string.Empty).Trim();
+                    friendlyName = friendlyName.Replace($"(COM{port.ComPortNumber})", string.Empty).Trim();
                 }
 
                 var availPort = new AvailComPort
                                 {
                                     ManufacturerName = port.ManufacturerName,
                                     ProductName = port.ProductName,
-                                    FriendlyName = fiendlyName,
+                                    FriendlyName = friendlyName,
                                     Port = (int)port.ComPortNumber
                                 };
 
@@ -370,9 +370,9 @@ namespace Arc.Communication.Common
             // The same list instance is assigned to every COM-port scanning handler, so later
             // changes to it by the caller are seen by all of them; null is passed on unchanged and
             // the method always reports OK.
-            foreach (var supportedChannels in SupportedChannelsProvider.ScanningHandlers.OfType<IComPortBasedScanningHandler>().ToList())
+            foreach (var scanningHandler in SupportedChannelsProvider.ScanningHandlers.OfType<IComPortBasedScanningHandler>().ToList())
             {
-                supportedChannels.SupportedComPorts = comPorts;
+                scanningHandler.SupportedComPorts = comPorts;
             }
 
             return ErrorCodes.C_ERRC_OK;
@@ -518,9 +518,7 @@ namespace Arc.Communication.Common
                 // Codes are combined with bitwise OR, so the result is C_OK only if every channel
                 // returns zero; otherwise it is a merged bit pattern, not one error code. Channels
                 // are disconnected one after another, not in parallel.
-                var currentResult = result;
-                var localResult = await communicationChannel.DisconnectAllSensors();
-                result = currentResult | localResult;
+                result |= await communicationChannel.DisconnectAllSensors();
             }
 
             return result;
@@ -874,13 +872,13 @@ namespace Arc.Communication.Common
                     return ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL;
                 }
 
-                var result = commChannel as ISensorFirmwareUpdater;
-                if (result == null)
+                var firmwareUpdater = commChannel as ISensorFirmwareUpdater;
+                if (firmwareUpdater == null)
                 {
                     return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
                 }
 
-                return result.ValidateSensorFwFile(scanMode, sensor, path, opLevel, opLevelPwd);
+                return firmwareUpdater.ValidateSensorFwFile(scanMode, sensor, path, opLevel, opLevelPwd);
             }
             finally
             {
@@ -944,13 +942,13 @@ namespace Arc.Communication.Common
                     return new SensorFirmwareUpdateResult(ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL);
                 }
 
-                var result = commChannel as ISensorFirmwareUpdater;
-                if (result == null)
+                var firmwareUpdater = commChannel as ISensorFirmwareUpdater;
+                if (firmwareUpdater == null)
                 {
                     return new SensorFirmwareUpdateResult(ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED);
                 }
 
-                return result.UpdateSensorFw(scanMode, sensor, path, opLevel, opLevelPwd, progressCallback);
+                return firmwareUpdater.UpdateSensorFw(scanMode, sensor, path, opLevel, opLevelPwd, progressCallback);
             }
             finally
             {
@@ -974,7 +972,7 @@ namespace Arc.Communication.Common
 
             // The scans below work on a clone, so changes made to the scan mode during the full
             // scans do not reach the caller's instance.
-            var scanMode2 = scanMode.Clone();
+            var scanModeClone = scanMode.Clone();
 
             // update channel connection state in case the channel was enabled or disabled meanwhile
             DevicesScanner.UpdateChannelsConnectionState();
@@ -985,7 +983,7 @@ namespace Arc.Communication.Common
             // Step 1: get all Zigbee sensors via search
             // Step 2: get all BLE sensors via search
             // step 3: check generation of Zigbee sensors -> collect all Zigbee and SZ1Gs separately
-            var scanResults = GetAllZigbeeAndBleSensors(scanMode2);
+            var scanResults = GetAllZigbeeAndBleSensors(scanModeClone);
             var result = scanResults.Item1;
 
             if (result != ErrorCodes.C_ERRC_OK)
@@ -1044,7 +1042,7 @@ namespace Arc.Communication.Common
 
             adapters.AddRange(zigbee2GSensors);
 
-            var wiredScanResults = GetAllWiredSensors(scanMode2);
+            var wiredScanResults = GetAllWiredSensors(scanModeClone);
             result = wiredScanResults.Item1;
 
             if (result != ErrorCodes.C_ERRC_OK)
@@ -1115,13 +1113,13 @@ namespace Arc.Communication.Common
 
             // Adapter updates go to the channel of the given sensor, unlike the dongle updates,
             // which always use the fixed Bluetooth or Zigbee channel.
-            var result = commChannel as IWirelessAdapterFirmwareUpdater;
-            if (result == null)
+            var firmwareUpdater = commChannel as IWirelessAdapterFirmwareUpdater;
+            if (firmwareUpdater == null)
             {
                 return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
             }
 
-            return result.ValidateWirelessAdapterFwFile(scanMode, sensor, path);
+            return firmwareUpdater.ValidateWirelessAdapterFwFile(scanMode, sensor, path);
         }
 
         /// <summary>
@@ -1160,13 +1158,13 @@ namespace Arc.Communication.Common
                 return ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL;
             }
 
-            var result = commChannel as IWirelessAdapterFirmwareUpdater;
-            if (result == null)
+            var firmwareUpdater = commChannel as IWirelessAdapterFirmwareUpdater;
+            if (firmwareUpdater == null)
             {
                 return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
             }
 
-            return result.UpdateWirelessAdapterFw(scanMode, sensor, path, progressCallback);
+            return firmwareUpdater.UpdateWirelessAdapterFw(scanMode, sensor, path, progressCallback);
         }
 
         /// <summary>
@@ -1248,13 +1246,13 @@ namespace Arc.Communication.Common
                 return ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL;
             }
 
-            var result = commChannel as IDeviceFirmwareUpdater;
-            if (result == null)
+            var firmwareUpdater = commChannel as IDeviceFirmwareUpdater;
+            if (firmwareUpdater == null)
             {
                 return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
             }
 
-            return result.ValidateDeviceFwFile(path);
+            return firmwareUpdater.ValidateDeviceFwFile(path);
         }
 
         /// <summary>
@@ -1290,13 +1288,13 @@ namespace Arc.Communication.Common
                 return ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL;
             }
 
-            var result = commChannel as IDeviceFirmwareUpdater;
-            if (result == null)
+            var firmwareUpdater = commChannel as IDeviceFirmwareUpdater;
+            if (firmwareUpdater == null)
             {
                 return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
             }
 
-            return result.UpdateDeviceFwFromFile(path, progressCallback);
+            return firmwareUpdater.UpdateDeviceFwFromFile(path, progressCallback);
         }
 
         /// <summary>
@@ -1361,13 +1359,13 @@ namespace Arc.Communication.Common
                 return ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL;
             }
 
-            var result = commChannel as IDeviceFirmwareUpdater;
-            if (result == null)
+            var firmwareUpdater = commChannel as IDeviceFirmwareUpdater;
+            if (firmwareUpdater == null)
             {
                 return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
             }
 
-            return result.ValidateDeviceFwFile(path);
+            return firmwareUpdater.ValidateDeviceFwFile(path);
         }
 
         /// <summary>
@@ -1403,13 +1401,13 @@ namespace Arc.Communication.Common
                 return ErrorCodes.C_ERRC_NOSENSORCHANNELAVAIL;
             }
 
-            var result = commChannel as IDeviceFirmwareUpdater;
-            if (result == null)
+            var firmwareUpdater = commChannel as IDeviceFirmwareUpdater;
+            if (firmwareUpdater == null)
             {
                 return ErrorCodes.C_ERRC_COMMANDNOTSUPPORTED;
             }
 
-            return result.UpdateDeviceFwFromFile(path, progressCallback);
+            return firmwareUpdater.UpdateDeviceFwFromFile(path, progressCallback);
         }
 
         /// <summary>
@@ -1571,20 +1569,20 @@ namespace Arc.Communication.Common
 
         private Tuple<int, List<SensorScanData>> GetAllSensorsFromChannels(
             SensorScanMode scanMode,
-            IList<ICommunicationChannel> wiredChannels)
+            IList<ICommunicationChannel> channels)
         {
-            var adapters = new List<SensorScanData>();
+            var sensors = new List<SensorScanData>();
             // A null sensor list from the scanner becomes an empty list, so callers can always
             // enumerate Item2; the result code is passed on unchanged, even with partial data.
-            var findResults = DevicesScanner.FullScanDevices(wiredChannels, scanMode);
+            var findResults = DevicesScanner.FullScanDevices(channels, scanMode);
             var result = findResults.Item1;
 
             if (findResults.Item2 != null)
             {
-                adapters.AddRange(findResults.Item2);
+                sensors.AddRange(findResults.Item2);
             }
 
-            return new Tuple<int, List<SensorScanData>>(result, adapters);
+            return new Tuple<int, List<SensorScanData>>(result, sensors);
         }
 
         // not for general use:

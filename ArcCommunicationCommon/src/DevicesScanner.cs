@@ -447,7 +447,7 @@ namespace Arc.Communication.Common
                 throw new ArgumentNullException(nameof(scanMethod));
             }
 
-            Task<Tuple<int, List<SensorScanData>>> scanBluetoothLeSensorTask;
+            Task<Tuple<int, List<SensorScanData>>> scanTask;
 
             // With no channels a finished result carrying NoCommunicationAvailable and an empty
             // list is returned.
@@ -466,7 +466,7 @@ namespace Arc.Communication.Common
                     scanSensorTasks[i] = Task.Run(() => scanMethod.Invoke(channel));
                 }
 
-                scanBluetoothLeSensorTask = Task.Factory.ContinueWhenAll(scanSensorTasks, scanSensorTask =>
+                scanTask = Task.Factory.ContinueWhenAll(scanSensorTasks, finishedTasks =>
                 {
                     var scanSensorResults = new List<SensorScanData>();
                     var returnCode = ErrorCodes.NoCommunicationAvailable;
@@ -474,7 +474,7 @@ namespace Arc.Communication.Common
                     // Any successful channel makes the combined result Ok with the sensors of all
                     // successful channels; with none, the code of the last failing channel wins,
                     // for example Ok and ec_comPortNotOpen give Ok.
-                    foreach (var task in scanSensorTask)
+                    foreach (var task in finishedTasks)
                     {
                         // A faulted channel task makes Result throw, which fails the whole
                         // combined scan.
@@ -499,18 +499,18 @@ namespace Arc.Communication.Common
             {
                 #region Mobile
 
-                scanBluetoothLeSensorTask = new Task<Tuple<int, List<SensorScanData>>>(
+                scanTask = new Task<Tuple<int, List<SensorScanData>>>(
                     () => new Tuple<int, List<SensorScanData>>(ErrorCodes.NoCommunicationAvailable,
                                                                new List<SensorScanData>())
                 );
 
-                scanBluetoothLeSensorTask.RunSynchronously();
+                scanTask.RunSynchronously();
                 #endregion //Mobile
             }
 
-            scanBluetoothLeSensorTask.Wait();
+            scanTask.Wait();
 
-            return scanBluetoothLeSensorTask.Result;
+            return scanTask.Result;
         }
 
         private bool RemoveDelegate()

@@ -90,10 +90,10 @@ namespace Arc.Communication.Common.Fw
             // Padding uses 0xff to the next multiple of 64, for example 130 bytes becomes 192.
             if (64 == readType)
             {
-                var fileDataLenthRest = data.Count % 64;
-                if (0 != fileDataLenthRest)
+                var fileDataLengthRest = data.Count % 64;
+                if (0 != fileDataLengthRest)
                 {
-                    for (var i = 0; i < (64 - fileDataLenthRest); i++)
+                    for (var i = 0; i < (64 - fileDataLengthRest); i++)
                     {
                         data.Add(0xff);
                     }
@@ -209,13 +209,13 @@ namespace Arc.Communication.Common.Fw
                 EndOfFileFound = false
             };
 
-            var stringLength = _fileData.Length;
+            var fileLength = _fileData.Length;
 
             var retVal = 0;
 
             // At least three bytes must remain so that ':' plus the two-digit byte count can be
             // inspected.
-            while (((state.ByteCount + 2) < stringLength) &&
+            while (((state.ByteCount + 2) < fileLength) &&
                    !state.EndOfFileFound && 0 == retVal)
             {
                 // ":02" is a record with byte count 2, counted as a bank marker; ":10" is a
@@ -601,7 +601,7 @@ namespace Arc.Communication.Common.Fw
 
         private string GetAsciiSign(uint asciiInt)
         {
-            return asciiInt > 255 ? "?" : char.ConvertFromUtf32((int)(byte)asciiInt);
+            return asciiInt > 255 ? "?" : char.ConvertFromUtf32((int)asciiInt);
         }
         #endregion Private Methods
     }

@@ -139,15 +139,14 @@ public class SensorScanData
   /// </summary>
   protected static int ComputeHash(string ids)
   {
-    int toUpper = 0;
-    string s = ids;
-    for (int i = 0; i < s.Length; i++)
+    int hash = 0;
+    for (int i = 0; i < ids.Length; i++)
     {
-      int c = s[i];
-      toUpper = (toUpper << 5) - toUpper + c;
+      int c = ids[i];
+      hash = (hash << 5) - hash + c;
     }
 
-    return toUpper;
+    return hash;
   }
 
   /// <summary>
