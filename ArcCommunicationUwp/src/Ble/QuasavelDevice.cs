@@ -94,16 +94,12 @@ namespace Arc.Communication.Uwp.Ble
         //
         private static int GetWeakSensorSignalThreshold(bool isArcWi3G)
         {
-            int weakSignalThreshold;
             if (isArcWi3G)
             {
                 return -75;
             }
-            else
-            {
-                weakSignalThreshold = -85;
-            }
-            return weakSignalThreshold;
+
+            return -85;
         }
 
         /// <summary>
@@ -113,8 +109,6 @@ namespace Arc.Communication.Uwp.Ble
         /// <returns>0 if operation was successful</returns>
         private async Task<int> ConnectInternal(bool withNotification)
         {
-            int res = 0;
-
             try
             {
                 Logger.Debug(String.Format("Attempting to connect to device: {0}", RfAddress));
@@ -150,8 +144,7 @@ namespace Arc.Communication.Uwp.Ble
                 await UpdateCurrentSession(true);
             }
 
-            res = await GetServicesCharacteristics();
-            return res;
+            return await GetServicesCharacteristics();
         }
 
         /// <summary>

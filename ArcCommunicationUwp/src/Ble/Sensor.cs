@@ -82,7 +82,7 @@ namespace Arc.Communication.Uwp.Ble
                 var isArcWi3G = ScanDataFacade.IsArcWi3G();
                 if (!IsConnected())
                 {
-                    return new Tuple<int, byte[]>(108, null);
+                    return new Tuple<int, byte[]>(ErrorCodes.DeviceNotReady, null);
                 }
 
                 if (ArcWiAdapterUtils.IsArcWiProductionDataRegister(regAddress))
@@ -92,7 +92,7 @@ namespace Arc.Communication.Uwp.Ble
                 }
 
                 var writeBuffer = BuildModbusReadCommand(regAddress, length);
-                var response = await SendData(writeBuffer, 116);
+                var response = await SendData(writeBuffer, ErrorCodes.ReadFailed);
                 var resultCode = response.Item1;
                 var resultData = response.Item2;
 
@@ -104,7 +104,7 @@ namespace Arc.Communication.Uwp.Ble
                 if (response.Item2.Length < 3)
                 {
                     Logger.Warning("Read register error: address: {0}, data length: {1}", regAddress, response.Item2.Length);
-                    return new Tuple<int, byte[]>(116, response.Item2);
+                    return new Tuple<int, byte[]>(ErrorCodes.ReadFailed, response.Item2);
                 }
 
                 if (resultCode != 0)
@@ -118,7 +118,7 @@ namespace Arc.Communication.Uwp.Ble
                 if (regAddress != receivedRegAddress)
                 {
                     Logger.Warning("Read register error: expected register address {0}, actual address: {1}", regAddress, receivedRegAddress);
-                    return new Tuple<int, byte[]>(116, response.Item2);
+                    return new Tuple<int, byte[]>(ErrorCodes.ReadFailed, response.Item2);
                 }
 
                 var errorCode = false;
@@ -140,11 +140,11 @@ namespace Arc.Communication.Uwp.Ble
                 }
                 else if (receivedCommand == QuasavelSensorsFunctionCodeReadException & errorCode)
                 {
-                    resultCode = 130;
+                    resultCode = ErrorCodes.SensorLocked;
                 }
                 else
                 {
-                    resultCode = 112;
+                    resultCode = ErrorCodes.InvalidFunctionCode;
                 }
 
                 return new Tuple<int, byte[]>(resultCode, registerValueData);
@@ -163,17 +163,17 @@ namespace Arc.Communication.Uwp.Ble
             {
                 if (!IsConnected())
                 {
-                    return new Tuple<int, byte[]>(108, null);
+                    return new Tuple<int, byte[]>(ErrorCodes.DeviceNotReady, null);
                 }
 
                 var writeBuffer = BuildArcWiProductionDataReadCommand(dataFieldNr);
-                var response = await SendData(writeBuffer, 116);
+                var response = await SendData(writeBuffer, ErrorCodes.ReadFailed);
                 var resultData = response.Item2;
                 var resultCode = response.Item1;
 
                 if (resultData == null || resultData.Length < 3)
                 {
-                    resultCode = 116;
+                    resultCode = ErrorCodes.ReadFailed;
                 }
 
                 if (resultCode != 0)
@@ -203,11 +203,11 @@ namespace Arc.Communication.Uwp.Ble
                         }
                     }
 
-                    resultCode = registerValueData == null ? 111 : 0;
+                    resultCode = registerValueData == null ? ErrorCodes.ResponseTooShort : 0;
                 }
                 else
                 {
-                    resultCode = 112;
+                    resultCode = ErrorCodes.InvalidFunctionCode;
                 }
 
                 return new Tuple<int, byte[]>(resultCode, registerValueData);
@@ -226,11 +226,11 @@ namespace Arc.Communication.Uwp.Ble
             {
                 if (!IsConnected())
                 {
-                    return 108;
+                    return ErrorCodes.DeviceNotReady;
                 }
 
                 var writeBuffer = BuildModbusWriteCommand(regAddress, data);
-                var response = await SendData(writeBuffer, 115, ignoreResult);
+                var response = await SendData(writeBuffer, ErrorCodes.WriteFailed, ignoreResult);
 
                 if (response.Item1 != 0)
                 {
@@ -246,12 +246,12 @@ namespace Arc.Communication.Uwp.Ble
 
                 if (resultData == null)
                 {
-                    return 115;
+                    return ErrorCodes.WriteFailed;
                 }
 
                 if (resultData.Length < 3)
                 {
-                    return 115;
+                    return ErrorCodes.WriteFailed;
                 }
 
                 var receivedCommand = resultData[0];
@@ -259,7 +259,7 @@ namespace Arc.Communication.Uwp.Ble
 
                 if (regAddress != receivedRegAddress)
                 {
-                    return 115;
+                    return ErrorCodes.WriteFailed;
                 }
 
                 var errorCode = false;
@@ -278,11 +278,11 @@ namespace Arc.Communication.Uwp.Ble
                 }
                 else if (receivedCommand == QuasavelSensorsFunctionCodeWriteException & errorCode)
                 {
-                    resultCode = 130;
+                    resultCode = ErrorCodes.SensorLocked;
                 }
                 else
                 {
-                    resultCode = 112;
+                    resultCode = ErrorCodes.InvalidFunctionCode;
                 }
 
                 return resultCode;
@@ -397,7 +397,7 @@ namespace Arc.Communication.Uwp.Ble
                     if (BluetoothLeDevice == null)
                     {
                         Logger.Error("GetServicesCharacteristics :: Bluetooth device not available anymore!");
-                        return 106;
+                        return ErrorCodes.SensorNotFound;
                     }
 
                     _queue.Clear();
@@ -413,7 +413,7 @@ namespace Arc.Communication.Uwp.Ble
                 if (_sensorService == null)
                 {
                     Logger.Error("GetServicesCharacteristics ::  Sensor Gatt Service is null!");
-                    return 106;
+                    return ErrorCodes.SensorNotFound;
                 }
 
                 var characteristicResult = await _sensorService.GetCharacteristicsAsync(BluetoothCacheMode.Uncached);
@@ -423,7 +423,7 @@ namespace Arc.Communication.Uwp.Ble
                     Logger.Error("GetServicesCharacteristics :: GetCharacteristics error!");
                     Logger.Debug($"GetCharacteristicsAsync ::  Status = {characteristicResult.Status}");
                     Logger.Debug($"GetCharacteristicsAsync ::  Characteristics Count  = {characteristicResult.Characteristics?.Count}");
-                    return 106;
+                    return ErrorCodes.SensorNotFound;
                 }
 
                 AssignCharacteristics(characteristicResult.Characteristics);
@@ -441,7 +441,7 @@ namespace Arc.Communication.Uwp.Ble
                         Logger.Debug("GetCharacteristicsAsync ::  TXCharacteristic is null!");
                     }
 
-                    return 106;
+                    return ErrorCodes.SensorNotFound;
                 }
 
                 // If we using secure characteristics, trigger bonding after service discovery
@@ -465,7 +465,7 @@ namespace Arc.Communication.Uwp.Ble
             catch (Exception ex)
             {
                 Logger.Error(ex, "Cannot connect to sensor!");
-                return 106;
+                return ErrorCodes.SensorNotFound;
             }
         }
 
@@ -529,7 +529,7 @@ namespace Arc.Communication.Uwp.Ble
             }
 
             Logger.Error("GetServicesCharacteristics ::  The GattServices are not available! Connection to the sensor not possible.");
-            return 106;
+            return ErrorCodes.SensorNotFound;
         }
 
         private async Task<bool> AttemptStalePairingRecovery()
@@ -876,9 +876,7 @@ namespace Arc.Communication.Uwp.Ble
 
         private async Task<bool> AttemptDevicePairing(DeviceInformation deviceInfo)
         {
-            DeviceInformationCustomPairing customPairing = null;
-
-            customPairing = deviceInfo.Pairing.Custom;
+            var customPairing = deviceInfo.Pairing.Custom;
             customPairing.PairingRequested += OnPairingRequested;
 
             var pairingResult = await customPairing.PairAsync(DevicePairingKinds.ConfirmOnly | DevicePairingKinds.DisplayPin | DevicePairingKinds.ProvidePin);
@@ -954,15 +952,6 @@ namespace Arc.Communication.Uwp.Ble
                 Logger.Warning("Could not get device information: " + ex.Message);
                 return null;
             }
-        }
-
-        private class ReceivedData
-        {
-            public ManualResetEvent SyncEvent { get; set; }
-
-            public int ErrorCodes { get; set; }
-
-            public Tuple<int, byte[]> Data { get; set; }
         }
     }
 }

@@ -10,6 +10,7 @@ using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Foundation;
 using Windows.Storage.Streams;
 using Arc.Common.Interfaces;
+using Arc.Communication.Common;
 using Arc.Communication.Common.Enums;
 using Arc.Communication.Common.Interfaces;
 
@@ -86,31 +87,31 @@ namespace Arc.Communication.Uwp.Ble
                 // is refused instead of creating another provider.
                 if (_serviceProvider != null)
                 {
-                    return 101; // INIT_FAILED : satisfying minimal functionality or unable to do self-diagnostics
+                    return ErrorCodes.AlreadyScanning; // INIT_FAILED : satisfying minimal functionality or unable to do self-diagnostics
                 }
 
                 _bluetoothAdapter = BluetoothInstance.GetAdapter(_loggingFactory);
 
                 if (_bluetoothAdapter == null)
                 {
-                    return 120; // BLUETOOTHINSTANCE_FAILED
+                    return ErrorCodes.NoCommunicationAvailable; // BLUETOOTHINSTANCE_FAILED
                 }
                 // Advertising a GATT service requires an adapter that supports the peripheral
                 // role.
                 if (!_bluetoothAdapter.IsPeripheralRoleSupported)
                 {
-                    return 1159; // REJECTED_NO_BT_ADAPTER
+                    return ErrorCodes.PeripheralModeChangeNotSupported; // REJECTED_NO_BT_ADAPTER
                 }
 
 
                 if (_serviceProvider != null)
                 {
-                    return 101; // INIT_FAILED : satisfying minimal functionality or unable to do self-diagnostics
+                    return ErrorCodes.AlreadyScanning; // INIT_FAILED : satisfying minimal functionality or unable to do self-diagnostics
                 }
 
                 Task<int> task;
                 bool succes;
-                int result = 118; // UNABLE_TO_START
+                int result = ErrorCodes.BluetoothLeScanningFailed; // UNABLE_TO_START
 
                 try
                 {
@@ -118,7 +119,7 @@ namespace Arc.Communication.Uwp.Ble
                     // for the caller's synchronization context, which this wait blocks.
                     task = Task.Run(ServiceProviderInitAsync);
                     // Initialisation gets 5000 ms. A fault inside the task surfaces here, wrapped
-                    // in an AggregateException, and yields 118.
+                    // in an AggregateException, and yields BluetoothLeScanningFailed.
                     succes = task.Wait(5000);
                 }
                 catch (Exception e)
@@ -135,7 +136,7 @@ namespace Arc.Communication.Uwp.Ble
                 else
                 {
                     // On timeout, the partially created provider and characteristics are torn down
-                    // so that a later start is not refused with 101.
+                    // so that a later start is not refused with AlreadyScanning.
                     StopMobileScan();
                 }
                 _logger.Debug("StartMobileScan Exit", result);
@@ -200,14 +201,14 @@ namespace Arc.Communication.Uwp.Ble
             if (data == null || data.Length == 0)
             {
                 _logger.Debug(MethodBase.GetCurrentMethod()?.Name + "No data provided.");
-                return 115; // UNABLE_BIND_INTENT
+                return ErrorCodes.WriteFailed; // UNABLE_BIND_INTENT
             }
 
             try
             {
                 // Outgoing packets are always exactly 20 bytes, and shorter data is zero-padded: 5
                 // bytes of data give 15 trailing zeros. Data longer than 20 bytes throws inside
-                // the copy loop, and the catch returns 115.
+                // the copy loop, and the catch returns WriteFailed.
                 var byteArray = new byte[20];
 
                 for (int i = 0; i < data.Length; i++)
@@ -266,7 +267,7 @@ namespace Arc.Communication.Uwp.Ble
             catch (Exception e)
             {
                 _logger.Error(e, "Error on write to mobile!");
-                return 115; // UNABLE_BIND_INTENT
+                return ErrorCodes.WriteFailed; // UNABLE_BIND_INTENT
             }
 
 
@@ -314,7 +315,7 @@ namespace Arc.Communication.Uwp.Ble
             {
                 _logger.Error("Transfer service creation failed");
                 StopMobileScan();
-                return 118; // UNABLE_TO_START;
+                return ErrorCodes.BluetoothLeScanningFailed; // UNABLE_TO_START;
             }
             _serviceProvider = serviceProviderResult.ServiceProvider;
             _logger.Debug("Transfer service Guid = " + TransferPcServiceUuid + " created");
@@ -333,7 +334,7 @@ namespace Arc.Communication.Uwp.Ble
             {
                 _logger.Error("Transfer TX characteristic creation failed", TransferPcTxCharacteristicUuid);
                 StopMobileScan();
-                return 118; // UNABLE_TO_START;
+                return ErrorCodes.BluetoothLeScanningFailed; // UNABLE_TO_START;
             }
 
             _txCharacteristic = txResult.Characteristic;
@@ -359,7 +360,7 @@ namespace Arc.Communication.Uwp.Ble
                 _logger.Error("Transfer RX characteristic creation failed", TransferPcRxCharacteristicUuid);
 
                 StopMobileScan();
-                return 118; // UNABLE_TO_START;
+                return ErrorCodes.BluetoothLeScanningFailed; // UNABLE_TO_START;
             }
 
             _rxCharacteristic = rxResult.Characteristic;

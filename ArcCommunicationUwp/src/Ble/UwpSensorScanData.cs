@@ -455,10 +455,10 @@ namespace Arc.Communication.Uwp.Ble
             // Each packed extended entry is 8 bytes: a 4-byte float value followed by a 4-byte
             // unit; e.g. slot 2 at offset 70 reads the value at 86 and the unit at 90.
             var valueOffset = offset + dataIndex * 8;
-            var valueInI = ExtractFloat(data, valueOffset);
+            var value = ExtractFloat(data, valueOffset);
             var unitOffset = offset + dataIndex * 8 + 4;
             var unit = ExtractUInt(data, unitOffset);
-            return new Measurement(channel, valueInI, unit, 0, 0);
+            return new Measurement(channel, value, unit, 0, 0);
         }
 
         private static Measurement ReadLegacyPmcData(byte[] data, int offset, int dataIndex, uint channel)

@@ -29,8 +29,8 @@ namespace Arc.Communication.Uwp.Fw
         }
 
         /// <summary>
-        /// Returns 0 on success, the last retryable error after maxTries attempts, or 0x43 when the
-        /// sensor or link fails in any other way.
+        /// Returns 0 on success, the last retryable error after maxTries attempts, or
+        /// eError_updateFwUpdateCanceled when the sensor or link fails in any other way.
         /// </summary>
         public async Task<int> TrySendPackage(byte[] dataToSend, int packageNumber, int maxTries = 8)
         {
@@ -48,14 +48,14 @@ namespace Arc.Communication.Uwp.Fw
                         responseOk = true;
                         break;
                     // Package transfer error - continue
-                    case 0x45:
-                    case 0x46:
-                    case 0x73:
+                    case ErrorCodes.eError_updateFwWrongResponse:
+                    case ErrorCodes.eError_updateFwNoResponse:
+                    case ErrorCodes.WriteFailed:
                         _logger.Warning("SendPackage = " + packageNumber + "Error = " + error + " Tries = " + sendTries);
                         sendTries++;
                         break;
                     default:
-                        error = 0x43;   // Fw Update canceled
+                        error = ErrorCodes.eError_updateFwUpdateCanceled;
                         // Pushing the count past the limit stops the retries at once.
                         sendTries = maxTries+1;
                         _logger.Error("SendPackage canceled = " + packageNumber + "Error = " + error + " Tries = " + sendTries);
@@ -80,8 +80,8 @@ namespace Arc.Communication.Uwp.Fw
 
                 // Only the last frame waits for a reply, so the response checked below belongs to
                 // the whole block.
-                var expectsResponse = packagesIndex < _fwCommands.Count - 1;
-                response = await _sensor.SendData(packageBuffer, 0x73, expectsResponse);
+                var ignoreResponse = packagesIndex < _fwCommands.Count - 1;
+                response = await _sensor.SendData(packageBuffer, ErrorCodes.WriteFailed, ignoreResponse);
                 error = response.Item1;
                 if (_logger.IsFwUpdateEnhancedLoggingEnabled())
                 {
@@ -120,21 +120,21 @@ namespace Arc.Communication.Uwp.Fw
                                 break;
                             //ERROR_UPDATE_CRC WRONG CRC
                             case 0x15:
-                                error = 0x45;
+                                error = ErrorCodes.eError_updateFwWrongResponse;
                                 break;
                             case 0x18:
-                                error = 0x43; //FW update was canceled
+                                error = ErrorCodes.eError_updateFwUpdateCanceled;
                                 break;
                             default:
-                                error = 0x45; // Wrong package 
+                                error = ErrorCodes.eError_updateFwWrongResponse; // Wrong package 
                                 break;
                         }
                     }
                 }
                 else
                 {
-                    // A missing or short reply counts as a retryable error 0x46.
-                    error = 0x46;
+                    // A missing or short reply counts as the retryable eError_updateFwNoResponse.
+                    error = ErrorCodes.eError_updateFwNoResponse;
                 }
             }
 

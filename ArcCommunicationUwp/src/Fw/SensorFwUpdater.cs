@@ -53,14 +53,14 @@ namespace Arc.Communication.Uwp.Fw
             uint operatorPassword, ProgressCallback progressCallback)
         {
             // The method opens and closes its own connection, so a sensor that is already
-            // connected is refused with 108.
+            // connected is refused with DeviceNotReady.
             if (_sensor.IsConnected())
             {
                 _logger.Error("Sensor already connected operation cannot be executed!");
-                return new SensorFirmwareUpdateResult(108);
+                return new SensorFirmwareUpdateResult(ErrorCodes.DeviceNotReady);
             }
 
-            var error = await ((IQuasavelDevice)_sensor).Connect(false);
+            var error = await _sensor.Connect(false);
 
             if (error != 0)
             {
@@ -86,11 +86,11 @@ namespace Arc.Communication.Uwp.Fw
                 _logger.Information("Current Sensor FW Version = " + fwVersion);
 
                 // Only firmware strings starting with a supported type prefix may be updated;
-                // others return 72.
+                // others return eError_deviceNotAllowed.
                 if (!_supportedSensorsTypes.Values.Any(sensorType => fwVersion.StartsWith(sensorType)))
                 {
                     _logger.Information("FW update not allowed for connected device!");
-                    return new SensorFirmwareUpdateResult(72);
+                    return new SensorFirmwareUpdateResult(ErrorCodes.eError_deviceNotAllowed);
                 }
 
                 _logger.Information("Read BootLoader Version");
@@ -163,7 +163,7 @@ namespace Arc.Communication.Uwp.Fw
                 if (!_fileHandler.OpenFile(filePath))
                 {
                     _logger.Error("FW file cannot be opened!");
-                    return new SensorFirmwareUpdateResult(60);
+                    return new SensorFirmwareUpdateResult(ErrorCodes.eError_fileOpenFailed);
                 }
                 
                 if (_isVisiFermMa)
@@ -178,7 +178,7 @@ namespace Arc.Communication.Uwp.Fw
                         if (!_fileHandler.FileReadHexBt((uint) readFnCode, mapEntry.Value))
                         {
                             _logger.Error("FW data cannot be read from the given file");
-                            return new SensorFirmwareUpdateResult(61);
+                            return new SensorFirmwareUpdateResult(ErrorCodes.eError_fileReadFailed);
                         }
                     }
                 }
@@ -187,7 +187,7 @@ namespace Arc.Communication.Uwp.Fw
                     if (!_fileHandler.FileReadHexBt(_dataMap.Keys.First(), _dataMap.Values.First()))
                     {
                         _logger.Error("FW data cannot be read from the given file");
-                        return new SensorFirmwareUpdateResult(61);
+                        return new SensorFirmwareUpdateResult(ErrorCodes.eError_fileReadFailed);
                     }
                 }
 
@@ -218,7 +218,7 @@ namespace Arc.Communication.Uwp.Fw
                     _sensor.Disconnect();
 
                     //waiting for the sensor after update/restart
-                    error = await ((IQuasavelDevice)_sensor).Connect(false);
+                    error = await _sensor.Connect(false);
                     if (error != 0)
                     {
                         _logger.Warning("Cannot reconnect sensor after fw update " + error);
@@ -303,7 +303,7 @@ namespace Arc.Communication.Uwp.Fw
 
                                 if (!connectExecuted)
                                 {
-                                    ((IQuasavelDevice)_sensor).Connect(false);
+                                    _sensor.Connect(false);
                                     connectExecuted = true;
                                 }
                             }
@@ -313,7 +313,7 @@ namespace Arc.Communication.Uwp.Fw
                         {
                             _logger.Error("Sensor not connected stop FW operation!");
                             // Sensor connection cannot be restored!
-                            error = 108;
+                            error = ErrorCodes.DeviceNotReady;
                         }
                         else
                         {
@@ -397,9 +397,9 @@ namespace Arc.Communication.Uwp.Fw
                 {
                     // Finish Fw update procedure
                     _logger.Debug("Send update finish ...");
-                    // Code 4 ends the update even after an error, but an earlier error is kept
-                    // over this result.
-                    var fwResetErr = await SendFwUpdateCode(4, false);
+                    // FwUpdateFinish ends the update even after an error, but an earlier error is
+                    // kept over this result.
+                    var fwResetErr = await SendFwUpdateCode((uint)SpecialFunction.FwUpdateFinish, false);
                     if (error == 0)
                     {
                         error = fwResetErr;
@@ -449,7 +449,7 @@ namespace Arc.Communication.Uwp.Fw
 
         private async Task<int> SendFwUpdateCode()
         {
-            return await SendFwUpdateCode(0);
+            return await SendFwUpdateCode((uint)SpecialFunction.NoSpecialFn);
         }
 
         private async Task<int> SendFwUpdateCode(uint specialFn, bool ignoreResult = false)
@@ -496,8 +496,9 @@ namespace Arc.Communication.Uwp.Fw
             var operatorLevelResponse = await _sensor.WriteRegister(QuasavelSensorsModbusSetOperatorCode, data, false);
             if (operatorLevelResponse != 0)
             {
-                // Any write failure is reported as 0x40, not the sensor's own code.
-                error = 0x40;
+                // Any write failure is reported as eError_updateFwSetOperatorFailed, not the
+                // sensor's own code.
+                error = ErrorCodes.eError_updateFwSetOperatorFailed;
             }
 
             _logger.Debug("SendOperatorLevel exited with error code = " + error);
@@ -511,11 +512,11 @@ namespace Arc.Communication.Uwp.Fw
             var dataLength = data.Length;
             var blockTotal = dataLength / blockSize;
 
-            // The image must be a whole number of 72-byte blocks, or 0x47 is returned before
-            // anything is sent.
+            // The image must be a whole number of 72-byte blocks, or eError_fileDataMissing is
+            // returned before anything is sent.
             if (dataLength % blockSize != 0)
             {
-                return 0x47;
+                return ErrorCodes.eError_fileDataMissing;
             }
 
             if (_logger.IsFwUpdateEnhancedLoggingEnabled())

@@ -35,7 +35,7 @@ namespace Arc.Communication.Uwp.Fw.Validation
                 return 0x3F;
             }
 
-            return 0;
+            return (int)Error.NO_ERROR;
         }
     }
 }

@@ -42,17 +42,10 @@ namespace Arc.Communication.Uwp.Fw.Validation
         /// </summary>
         public void RegisterDefaultRules()
         {
-            IValidationRule rule = new BootLoaderVersionRule(_fileHandler, _sensorBootLoaderVersion, _loggingFactory);
-            RegisterRule(rule);
-
-            rule = new FwVersionBasicChecksRule(_fileHandler, _fwFileName, _sensorCurrentFwVersion, _loggingFactory);
-            RegisterRule(rule);
-
-            rule = new FwUpgradeAllowedRule(_fileHandler, _sensorCurrentFwVersion, _loggingFactory);
-            RegisterRule(rule);
-
-            rule = new FwDowngradeAllowedRule(_fileHandler, _sensorCurrentFwVersion, _loggingFactory);
-            RegisterRule(rule);
+            RegisterRule(new BootLoaderVersionRule(_fileHandler, _sensorBootLoaderVersion, _loggingFactory));
+            RegisterRule(new FwVersionBasicChecksRule(_fileHandler, _fwFileName, _sensorCurrentFwVersion, _loggingFactory));
+            RegisterRule(new FwUpgradeAllowedRule(_fileHandler, _sensorCurrentFwVersion, _loggingFactory));
+            RegisterRule(new FwDowngradeAllowedRule(_fileHandler, _sensorCurrentFwVersion, _loggingFactory));
         }
 
         public void RegisterRule(IValidationRule rule)
