@@ -212,32 +212,32 @@ namespace Quasavel.GMP.ARCLink
                 }
             }
 
-            int n1 = 0;
+            int frameCount = 0;
             for (int m = 0; m < buffers.Length; m++)
             {
-                int h = 0;
+                int startCount = 0;
                 for (int j = 0; j < buffers[m].Length; j++)
                 {
                     if (buffers[m][j] == PROT_START)
-                        h += 1;
+                        startCount += 1;
                 }
 
-                if (h % 2 == 0 || (h < 2))
+                if (startCount % 2 == 0 || (startCount < 2))
                 {
-                    n1 += h / 2;
+                    frameCount += startCount / 2;
                     continue;
                 }
 
-                if (h > 2)
+                if (startCount > 2)
                 {
-                    n1 += h / 2;
+                    frameCount += startCount / 2;
                     
                 }
 
 
             }
 
-            result = new byte[n1][];
+            result = new byte[frameCount][];
             int p = 0;
             for (int m = 0; m < buffers.Length; m++)
             {
@@ -266,7 +266,7 @@ namespace Quasavel.GMP.ARCLink
             }
 
 
-            for (int n = 0; n < n1; n++)
+            for (int n = 0; n < frameCount; n++)
             {
                 Serial_Data_Struct temp = unpack_alpha_protocol(new Serial_Data_Struct((byte)result[n].Length, result[n]));
 
@@ -361,7 +361,7 @@ namespace Quasavel.GMP.ARCLink
 
 					    if (add == 1)
 					    {
-                            RX_arc.buffer[index] ^= 0x20;
+                            RX_arc.buffer[index] ^= XOR_DEF;
 						    add = 0;
 					    }
 					    index++;

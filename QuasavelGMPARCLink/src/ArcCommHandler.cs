@@ -18,7 +18,6 @@ namespace Quasavel.GMP.ARCLink
         private static int progressPercentageOperation;
         public int p_ComBytesArised(byte[] msg)
         {
-            int bytesarived = msg.Length;
             return progressPercentageOperation;
         }
 
@@ -162,7 +161,7 @@ namespace Quasavel.GMP.ARCLink
                 return false;
             }
             ret = Get_Set_Local_RF_Status(RF_Status.RF_Set_Handheld_Communication);
-            if (ret == null || ret.Length == 0 || ret[0] != 0x40)
+            if (ret == null || ret.Length == 0 || ret[0] != (byte)RF_Status.RF_Set_Handheld_Communication)
             {
                 return false;
             }
@@ -171,7 +170,7 @@ namespace Quasavel.GMP.ARCLink
 
         public bool SetUSBDongleState_BT()
         {
-            if (Get_Set_Application(Application_Mode.request_status)[0] != 0x02)
+            if (Get_Set_Application(Application_Mode.request_status)[0] != (byte)Application_Mode.BLE_Peripheral)
             {
                 Get_Set_Application(Application_Mode.BLE_Peripheral);
                 return false;
@@ -196,12 +195,12 @@ namespace Quasavel.GMP.ARCLink
         {
             byte[] rfStatus = Get_Set_Local_RF_Status(RF_Status.RF_Read_actual_status);
             BLEConnectionStatus = rfStatus.Length == 0 ? (byte)0x00 : rfStatus[0];
-            if (BLEConnectionStatus == 0x20)
+            if (BLEConnectionStatus == (byte)RF_Status.RF_Off)
             {
                 currentHandheld.link_id = 0x00;
                 currentHandheld.Name = null;
             }
-            else if (BLEConnectionStatus == 0x10)
+            else if (BLEConnectionStatus == (byte)RF_Status.RF_Set_Sensor_Communication)
             {
                 currentHandheld.link_id = 0x01;
             }
@@ -256,7 +255,7 @@ namespace Quasavel.GMP.ARCLink
                 if (!dongelModeDone)
                 {
                     byte[] retRadioMode = Get_Set_Local_RF_Status(RF_Status.RF_Set_Handheld_Communication);
-                    if (retRadioMode[0] == 0x40)
+                    if (retRadioMode[0] == (byte)RF_Status.RF_Set_Handheld_Communication)
                     {
                         dongelModeDone = true;
                     }
@@ -559,7 +558,7 @@ namespace Quasavel.GMP.ARCLink
         {
             for (int count = 0; count < 3; count++)
             {
-                bool? idk = null;
+                bool? hashVerified = null;
                 if (currentHandheld.link_id == 0x00)
                 {
                     return;
@@ -697,16 +696,16 @@ namespace Quasavel.GMP.ARCLink
                 byte[] hash = System.Security.Cryptography.MD5.Create().ComputeHash(arcFile.Content);
 
                 // Verify the hashes
-                idk = md5 != null && md5.Length >= 18;
-                for (int i = 0; idk == true && i < 16; i++)
+                hashVerified = md5 != null && md5.Length >= 18;
+                for (int i = 0; hashVerified == true && i < 16; i++)
                 {
                     if (md5[i + 2] != hash[i])
                     {
-                        idk = false;
+                        hashVerified = false;
                         break;
                     }
                 }
-                if (idk == true)
+                if (hashVerified == true)
                 {
                     return;
                 }

@@ -22,7 +22,7 @@ namespace Quasavel.GMP.ARCLink
 
 public struct delaytimestruct
 {
-    public delaytimestruct(byte a, byte b, byte c, int d) { command = a; type = b; ContainerID = c; delaytime = d; }
+    public delaytimestruct(byte command, byte type, byte containerID, int delaytime) { this.command = command; this.type = type; ContainerID = containerID; this.delaytime = delaytime; }
     public byte command;
     public byte type;
     public byte ContainerID;
@@ -48,7 +48,7 @@ public struct delaytimestruct
         {
             for (int i = 0; i < constDelay.Length; i++)
             {
-                if (para[i, 0] == (byte)Com && para[i, 1] == (byte)Act)
+                if (para[i, 0] == Com && para[i, 1] == Act)
                     return constDelay[i];
             }
 
@@ -91,9 +91,9 @@ public struct delaytimestruct
             {
                 if (s.command == command)
                 {
-                    if (s.type == 0xFF || s.type == (byte)type || s.type == (byte)contType)
+                    if (s.type == 0xFF || s.type == (byte)type || s.type == contType)
                     {
-                        if (s.ContainerID == 0xFF || s.ContainerID == (byte)ContainerID || s.ContainerID == contID)
+                        if (s.ContainerID == 0xFF || s.ContainerID == ContainerID || s.ContainerID == contID)
                         {
                             return s.delaytime;
                         }

@@ -8,10 +8,10 @@ namespace Quasavel.GMP.ARCLink
         public byte length;
         public byte[] buffer;
 
-        public Serial_Data_Struct(byte p1, byte[] p2)
+        public Serial_Data_Struct(byte length, byte[] buffer)
         {
-            length = p1;
-            buffer = p2;
+            this.length = length;
+            this.buffer = buffer;
         }
     }
 
@@ -22,11 +22,11 @@ namespace Quasavel.GMP.ARCLink
         public byte packet_id;
         public byte[] buffer;
         
-        public TX_Data_Struct(byte p1, byte p2, byte[] p3)
+        public TX_Data_Struct(byte countTxTry, byte packetId, byte[] buffer)
         {
-            count_tx_try = p1;
-            packet_id = p2;
-            buffer = p3;
+            count_tx_try = countTxTry;
+            packet_id = packetId;
+            this.buffer = buffer;
         }
     }
 
