@@ -501,7 +501,7 @@ namespace Arc.Communication.NativeWrapper
             return new SensorFirmwareUpdateResult(rc);
         }
 
-        private int VerifySensorExistanceWithScanMode(SensorScanMode scanMode, SensorScanData sensor)
+        private int VerifySensorExistenceWithScanMode(SensorScanMode scanMode, SensorScanData sensor)
         {
             // Addresses outside 1..32 are rejected before any bus access.
             if (sensor.ModbusAddress < MinModbusAddress || sensor.ModbusAddress > MaxModbusAddress)
@@ -551,7 +551,7 @@ namespace Arc.Communication.NativeWrapper
                 // the adapter file is touched. In manual mode this check is skipped.
                 if (rc == (int)EArcComLibReturnCode.ArcComLibRetOk)
                 {
-                    rc = VerifySensorExistanceWithScanMode(originalScanMode, sensor);
+                    rc = VerifySensorExistenceWithScanMode(originalScanMode, sensor);
                 }
             }
             else
@@ -592,7 +592,7 @@ namespace Arc.Communication.NativeWrapper
                 // adapter update begins.
                 if (rc == (int)EArcComLibReturnCode.ArcComLibRetOk)
                 {
-                    rc = VerifySensorExistanceWithScanMode(originalScanMode, sensor);
+                    rc = VerifySensorExistenceWithScanMode(originalScanMode, sensor);
                 }
             }
             else
