@@ -76,7 +76,7 @@ namespace Arc.Communication.Uwp.Ble
         /// Method responsible for starting the mobile scan.
         /// </summary>
         /// <param name="deviceName"></param>
-        /// <returns>On succes 0, otherwise the error number according to docu</returns>
+        /// <returns>On success 0, otherwise the error number according to docu</returns>
         public int StartMobileScan(string deviceName)
         {
             lock (_syncObj)
@@ -110,7 +110,7 @@ namespace Arc.Communication.Uwp.Ble
                 }
 
                 Task<int> task;
-                bool succes;
+                bool success;
                 int result = ErrorCodes.BluetoothLeScanningFailed; // UNABLE_TO_START
 
                 try
@@ -120,14 +120,14 @@ namespace Arc.Communication.Uwp.Ble
                     task = Task.Run(ServiceProviderInitAsync);
                     // Initialisation gets 5000 ms. A fault inside the task surfaces here, wrapped
                     // in an AggregateException, and yields BluetoothLeScanningFailed.
-                    succes = task.Wait(5000);
+                    success = task.Wait(5000);
                 }
                 catch (Exception e)
                 {
                     _logger.Error("Mobile scan cannot be started.", e);
                     return result; // UNABLE_TO_START
                 }
-                if (succes)
+                if (success)
                 {
                     // The task has already completed, so this does not block. It returns the
                     // task's own status code.
