@@ -241,23 +241,23 @@ namespace Quasavel.GMP.ARCLink
             }
         }
 
-        private static bool dongelModeDone = false;
+        private static bool dongleModeDone = false;
 
         public void GetHandheldList(bool inReactived)
         {
             try
             {
                 ArcTable.Clear();
-                if (inReactived != dongelModeDone)
+                if (inReactived != dongleModeDone)
                 {
-                    dongelModeDone = false; //recreat dongel
+                    dongleModeDone = false; //recreat dongel
                 }
-                if (!dongelModeDone)
+                if (!dongleModeDone)
                 {
                     byte[] retRadioMode = Get_Set_Local_RF_Status(RF_Status.RF_Set_Handheld_Communication);
                     if (retRadioMode[0] == (byte)RF_Status.RF_Set_Handheld_Communication)
                     {
-                        dongelModeDone = true;
+                        dongleModeDone = true;
                     }
                 }
 
@@ -284,7 +284,7 @@ namespace Quasavel.GMP.ARCLink
             catch (Exception ex)
             {
                 //internal connection lost
-                dongelModeDone = false;
+                dongleModeDone = false;
                 throw new ArcException("Get Arc List error: " + ex.Message, ArcException.ExcLevel.Critical);
             }
         }
